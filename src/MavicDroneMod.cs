@@ -9,6 +9,9 @@ using MavicDrone.Input;
 using MavicDrone.Net;
 using MavicDrone.Settings;
 
+[assembly: MelonInfo(typeof(MavicDrone.MavicDroneMod), "VELMENIX Mavic Drone", MavicDrone.MavicDroneMod.Version, "VELMENIX")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace MavicDrone
 {
     /// <summary>

@@ -1,7 +1,7 @@
+using System;
 using MavicDrone.Net;
 using MavicDrone.Screens;
 using MavicDrone.Settings;
-using MavicDrone.Util;
 using BoneLib;
 using UnityEngine;
 using DroneInputModule = MavicDrone.Input.DroneInput;

@@ -1,5 +1,6 @@
+using System;
+using System.Collections.Generic;
 using MavicDrone.Settings;
-using MavicDrone.Util;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

@@ -1,11 +1,8 @@
 using BoneLib;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.Warehouse;
 using MavicDrone.Input;
 using MavicDrone.Net;
 using MavicDrone.Settings;
-using MavicDrone.Util;
 using UnityEngine;
 
 namespace MavicDrone.Drone;

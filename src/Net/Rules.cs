@@ -1,6 +1,5 @@
 using MavicDrone.Net;
 using MavicDrone.Settings;
-using VELMENIX;
 
 using UnityEngine;
 

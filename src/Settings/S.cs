@@ -1,4 +1,3 @@
-using MavicDrone.Data;
 using MavicDrone.Drone;
 using MavicDrone.FX;
 using UnityEngine;

@@ -31,7 +31,7 @@ internal static class SettingsMenu
 
     /// <summary>
     /// Opens the Discord when the mod's main menu page is opened, through BoneMenu's own page event.
-    /// DiscordOnMenuOpen decides how often: Never, OncePerSession, OnFirstStart or every time.
+    /// DiscordOnMenuOpen decides how often: Never, OncePerSession, FirstTimeOnly or every time.
     /// </summary>
     private static void OnPageOpened(BoneLib.BoneMenu.Page page)
     {
@@ -48,8 +48,8 @@ internal static class SettingsMenu
             if (mode == DiscordOnMenu.Never || (mode == DiscordOnMenu.OncePerSession && _discordShown))
                 return;
 
-            // OnFirstStart: open it only the very first time the mod is opened with no old settings file.
-            if (mode == DiscordOnMenu.OnFirstStart && !DroneSettings.FirstStartDiscord())
+            // FirstTimeOnly: open it only the very first time the mod is opened with no old settings file.
+            if (mode == DiscordOnMenu.FirstTimeOnly && !DroneSettings.FirstStartDiscord())
                 return;
 
             // Set before opening, so an open that throws still counts as shown for OncePerSession.
@@ -123,9 +123,9 @@ internal static class SettingsMenu
     private static void BuildMunitions(BoneLib.BoneMenu.Page root)
     {
         BoneLib.BoneMenu.Page page = root.CreatePage("Munitions", new Color(1f, 0.6f, 0.45f));
-        // Relies on enum order: every built-in kind sits below ModGrenade1, so a built-in kind
+        // Relies on enum order: every built-in kind sits below Custom1, so a built-in kind
         // declared after it would not get a button.
-        for (GrenadeKind kind = GrenadeKind.F1; kind < GrenadeKind.ModGrenade1; kind++)
+        for (GrenadeKind kind = GrenadeKind.F1; kind < GrenadeKind.Custom1; kind++)
         {
             // A for-loop variable is shared by all iterations, so each lambda needs its own copy
             // or every button would load the last kind.
@@ -145,10 +145,10 @@ internal static class SettingsMenu
             {
                 if (MavicDrone.Drone.DroneManager.Current == null) return;
                 // Find returns the enum's zero value when no mod kind is available; the check
-                // below treats that as none found only while ModGrenade1 is above zero. Only the
+                // below treats that as none found only while Custom1 is above zero. Only the
                 // first available mod kind is loaded.
-                var modKind = Grenades.Available().Find(x => x >= GrenadeKind.ModGrenade1);
-                if (modKind >= GrenadeKind.ModGrenade1) MavicDrone.Drone.DroneManager.Current.LoadAll(modKind);
+                var modKind = Grenades.Available().Find(x => x >= GrenadeKind.Custom1);
+                if (modKind >= GrenadeKind.Custom1) MavicDrone.Drone.DroneManager.Current.LoadAll(modKind);
                 else MavicDrone.Drone.DroneManager.Notify("No mod grenades", "Put a barcode in custom_barcode_1 in UserData/MelonPreferences.cfg (and the host must allow them).");
             });
     }
