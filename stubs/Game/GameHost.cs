@@ -132,6 +132,8 @@ namespace Game
                     case "wait": Wait(float.Parse(w[1], Inv)); break;
                     case "frame": Frame(); break;
                     case "vr": Level.SetVr(w.Skip(1), _out); break;
+                    case "pad": Pad.Set(w.Skip(1), _out); break;
+                    case "rumble": var vr = Level.Rumble; var pr = Pad.Rumble; _out.WriteLine($"VR controllers {vr.Item1:0.##} for {vr.Item2:0.##} s, pad motors {pr.Left}/{pr.Right}"); break;
                     case "look": Level.Look(F(w, 1), F(w, 2)); break;
                     case "walk": Level.Walk(F(w, 1), F(w, 2)); break;
                     case "fire": Level.Fire(); break;

@@ -172,6 +172,9 @@ namespace Game
             }
         }
 
+        /// <summary>The last haptic pulse the right controller was asked for (strength, seconds).</summary>
+        public (float, float) Rumble => Player.RightController.LastHaptic;
+
         /// <summary>Turns the head to a yaw and pitch (degrees) on the rig.</summary>
         public void Look(float yaw, float pitch)
         {
