@@ -81,9 +81,12 @@ internal static class MavicModel
     /// Reads a model file into parts and markers; min and max bound every vertex. Returns the vertex
     /// count. Throws FileNotFoundException for a missing file and FormatException for a bad one.
     /// </summary>
-    public static int ReadMeshFile(string file, string meshNamePrefix, List<Part> parts, Dictionary<string, Vector3> markers, out Vector3 min, out Vector3 max)
+    public static int ReadMeshFile(string file, string meshNamePrefix, List<Part> parts, Dictionary<string, Vector3> markers, out Vector3 min, out Vector3 max) =>
+        ReadMesh(file, ReadResource(file) ?? throw new FileNotFoundException("No embedded model " + file, file), meshNamePrefix, parts, markers, out min, out max);
+
+    /// <summary>Reads the text of a model file (named 'file' in errors); as ReadMeshFile.</summary>
+    internal static int ReadMesh(string file, byte[] bytes, string meshNamePrefix, List<Part> parts, Dictionary<string, Vector3> markers, out Vector3 min, out Vector3 max)
     {
-        byte[] bytes = ReadResource(file) ?? throw new FileNotFoundException("No embedded model " + file, file);
         var lines = System.Text.Encoding.UTF8.GetString(bytes).Split('\n');
         min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
         max = -min;

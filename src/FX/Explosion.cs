@@ -187,6 +187,8 @@ namespace MavicDrone.FX
         public static void Preview(int kind = -1)
         {
             if (kind < 0) kind = (int)S.ExplosionType.Value;
+            // Cleared first, so a replayed request that is refused below is not replayed again.
+            _previewPending = -1;
             if (!PreviewAllowed()) return;
             // This check applies to previews as well, unlike in Explode. A blocked kind is refused
             // rather than swapped.
@@ -198,7 +200,6 @@ namespace MavicDrone.FX
             // Requests during the 0.7 s cooldown collapse into the last one. Update replays it
             // once the cooldown ends.
             if (Time.unscaledTime < _previewReady) { _previewPending = kind; return; }
-            _previewPending = -1;
             _previewReady = Time.unscaledTime + 0.7f;
             Vector3 target;
             var rig = DroneManager.Current;

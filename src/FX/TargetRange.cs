@@ -145,7 +145,7 @@ namespace MavicDrone.FX
                 }
             }
 
-            DroneManager.Notify("Target range", $"{placed} targets about {S.TargetDistance:0} m in front of you.");
+            DroneManager.Notify("Target range", $"{placed} targets about {S.TargetDistance.Value:0} m in front of you.");
             Log.Msg($"Spawned {placed} practice targets.");
         }
 

@@ -1,0 +1,141 @@
+using System.Text.RegularExpressions;
+using Xunit;
+using static MavicDrone.Tests.FlightTests;
+using static MavicDrone.Tests.GameRun;
+
+namespace MavicDrone.Tests
+{
+    [Collection("game")]
+    public class CombatTests
+    {
+        /// <summary>Spawns the drone and flies it 10 m up over NPC Ford's side of the level.</summary>
+        static GameRun Over(string settings = "")
+        {
+            var g = WithSettings(settings);
+            g.Start();
+            g.Do("open 1");
+            g.Do("press 4");
+            g.Do("vr ry=1 ly=1");
+            g.Do("wait 1.4");
+            g.Do("vr none");
+            g.Do("wait 2");
+            return g;
+        }
+
+        static string Drop(GameRun g) { g.Do("vr rt=1"); g.Do("wait 0.2"); g.Do("vr rt=0"); return g.Do("wait 3") + g.Do("scene") + g.Do("screen"); }
+
+        [Fact]
+        public void ADroppedRoundFallsGoesOffAndHurtsWhatIsNear()
+        {
+            var g = Over();
+            string o = Drop(g);
+            Assert.Contains("NPC Ford health 0/100", o);
+            Assert.Contains("(destroyed)", o);                  // the crate
+            Assert.Contains("Mavic Scorch", o);
+            Assert.Contains("DROPS 1   HITS", o);
+            Assert.Contains("player health 100/100", o);        // too far to be hurt
+            g.Quit();
+        }
+
+        [Fact]
+        public void MunitionsArePickedLoadedAndRunOut()
+        {
+            var g = new GameRun();
+            g.Start();
+            g.Do("open 1");
+            g.Do("open 12");
+            Assert.Contains("[popup] Munition selected: F-1 frag grenade - spawn the drone to carry it.", g.Do("press 1"));
+            g.Do("back");
+            g.Do("press 4");
+            string o = g.Do("wait 0.5") + g.Do("screen");
+            Assert.Contains("label \"F-1", o);                  // the start munition is loaded
+            g.Do("walk 0 -30");                                 // away from the ground station: no auto reload
+            for (int i = 0; i < 6; i++) { g.Do("vr rt=1"); g.Do("wait 1.5"); g.Do("vr rt=0"); g.Do("wait 1.5"); }
+            Assert.Contains("No grenades loaded", g.Do("vr rt=1") + g.Do("wait 0.5") + g.Do("screen"), System.StringComparison.OrdinalIgnoreCase);
+            g.Quit();
+        }
+
+        [Fact]
+        public void AModGrenadeIsSpawnedByItsBarcode()
+        {
+            var g = Over("custom_barcode_1 = \"Mod.Grenade.Test\"\n");
+            g.Do("open 12");
+            g.Do("press 10");                                   // Load full: mod grenades
+            Assert.Contains("Crate Mod.Grenade.Test", Drop(g));
+            g.Quit();
+        }
+
+        [Fact]
+        public void PreviewsShowTheSelectedTypeEachTypeAndThePickedOne()
+        {
+            var g = new GameRun();
+            g.Start();
+            g.Do("open 1");
+            g.Do("open 13");
+            Assert.Contains("[popup] Explosion preview: KVN PG-7V warhead", g.Do("press 1"));
+            Assert.DoesNotContain("[popup]", g.Do("press 1"));  // within the cooldown it waits...
+            Assert.Contains("[popup] Explosion preview: KVN PG-7V warhead", g.Do("wait 1"));  // ...and comes once
+            string each = g.Do("open 2");
+            Assert.Equal(24, Regex.Matches(each, @"\[function\]").Count);
+            Assert.Contains("Shahed-136 warhead  (big)", each);
+            g.Do("wait 1");
+            Assert.Contains("[popup] Explosion preview: M433 HEDP", g.Do("press 23"));
+            // Picking a type in the settings shows it off: Settings > Weapons & effects > Explosions > Preview type.
+            foreach (var c in new[] { "back", "back", "open 17", "open 5", "open 2" }) g.Do(c);
+            g.Do("wait 1");
+            Assert.Contains("[popup] Explosion preview: VOG-25 TBG thermobaric", g.Do("set 1 VOG25_TBG"));
+            g.Quit();
+        }
+
+        [Fact]
+        public void SmokePreviewsLooksAndClearing()
+        {
+            var g = new GameRun();
+            g.Start();
+            g.Do("open 1");
+            g.Do("open 14");
+            string o = g.Do("press 3") + g.Do("wait 1") + g.Do("scene");
+            Assert.Contains("[popup] Smoke preview: White screen (HC)", o);
+            Assert.Contains("Mavic FX Smoke", o);
+            string look = g.Do("open 1");
+            Assert.Contains("Use: 4 Fine specks", look);
+            Assert.Contains("Smoke look \"4 Fine specks\" texture made", g.Do("press 5"));
+            g.Do("back");
+            g.Do("press 14");                                   // Clear smoke and fire
+            Assert.Contains("Mavic FX Smoke at (0.00, 0.00, 0.00) (inactive)", g.Do("wait 0.5") + g.Do("scene"));
+            g.Quit();
+        }
+
+        [Fact]
+        public void TheTargetRangeSaysHowFarAndBlastsDestroyTargets()
+        {
+            var g = new GameRun();
+            g.Start();
+            g.Do("open 1");
+            g.Do("open 15");
+            Assert.Contains("[popup] Target range: 10 targets about 30 m in front of you.", g.Do("press 1"));
+            string s = g.Do("scene");
+            Assert.Equal(10, Regex.Matches(s, "Mavic Target ").Count);
+            Assert.Contains("[popup] Strike stats", g.Do("press 5"));
+            g.Do("press 2");                                    // Remove targets
+            Assert.DoesNotContain("Mavic Target ", g.Do("scene"));
+            g.Quit();
+        }
+
+        [Fact]
+        public void ShotsBringTheDroneDown()
+        {
+            var g = new GameRun();
+            g.Start();
+            g.Do("open 1");
+            g.Do("press 4");
+            g.Do("wait 0.5");
+            string o = "";
+            for (int i = 0; i < 10; i++) o += g.Do("fire");
+            Assert.Contains("[popup] Drone down: Shot down by you", o);
+            g.Do("wait 3");
+            Assert.True(At(g.Do("scene"), "Mavic Drone").y < 0.5f);
+            g.Quit();
+        }
+    }
+}
