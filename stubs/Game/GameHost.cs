@@ -74,6 +74,7 @@ namespace Game
         public void Frame()
         {
             Advance(FrameTime);
+            LabFusion.Lobby.Poll();
             _fixedAcc += FrameTime;
             while (_fixedAcc >= Time.fixedDeltaTime)
             {
@@ -139,9 +140,14 @@ namespace Game
                     case "fire": Level.Fire(); break;
                     case "scene": Level.Print(_out); break;
                     case "screen": foreach (var d in GUI.Drawn) _out.WriteLine(d); if (GUI.Drawn.Count == 0) _out.WriteLine("(the monitor shows the game)"); break;
+                    case "host": LabFusion.Lobby.Host(int.Parse(w[1], Inv)); _out.WriteLine($"[Fusion] Hosting a lobby on 127.0.0.1:{w[1]}"); break;
+                    case "join":
+                        _out.WriteLine(LabFusion.Lobby.Join(int.Parse(w[1], Inv)) ? $"[Fusion] Joined the lobby on 127.0.0.1:{w[1]} as player {LabFusion.Lobby.LocalSmallId}" : "[Fusion] No lobby answers on 127.0.0.1:" + w[1]);
+                        break;
+                    case "players": foreach (var id in LabFusion.Player.PlayerIDManager.PlayerIDs) _out.WriteLine($"player {id.SmallID} {id.Metadata.Nickname.GetValue()}"); break;
                     case "unload": UnloadLevel(); break;
                     case "load": LoadLevel(); break;
-                    case "quit": _mod.OnDeinitializeMelon(); Quit = true; _out.WriteLine("[MelonLoader] Bye"); break;
+                    case "quit": _mod.OnDeinitializeMelon(); LabFusion.Lobby.Leave(); Quit = true; _out.WriteLine("[MelonLoader] Bye"); break;
                     default: _out.WriteLine("Unknown command: " + w[0]); break;
                 }
             }

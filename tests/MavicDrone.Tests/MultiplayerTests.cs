@@ -1,0 +1,118 @@
+using System;
+using System.Threading;
+using MavicDrone.Net;
+using Xunit;
+using static MavicDrone.Tests.FlightTests;
+
+namespace MavicDrone.Tests
+{
+    [Collection("game")]
+    public class MultiplayerTests
+    {
+        static int Port() => 40000 + new Random().Next(20000);
+
+        /// <summary>Alice hosts a lobby and Bob joins it, each in a Game process of their own.</summary>
+        static (GameRun host, GameRun client) Lobby(string hostSettings = "", string clientSettings = "")
+        {
+            var a = WithSettings(hostSettings);
+            var b = WithSettings(clientSettings);
+            a.Start("--name", "Alice");
+            b.Start("--name", "Bob");
+            int port = Port();
+            Assert.Contains("Hosting", a.Do("host " + port));
+            Assert.Contains("as player 1", b.Do("join " + port));
+            return (a, b);
+        }
+
+        /// <summary>Runs both games for a while, a little at a time, so what one sends reaches the other.</summary>
+        static string Both(GameRun a, GameRun b, float seconds)
+        {
+            string seen = "";
+            for (float t = 0; t < seconds; t += 0.25f) { a.Do("wait 0.25"); Thread.Sleep(15); seen += b.Do("wait 0.25"); }
+            return seen;
+        }
+
+        [Fact]
+        public void APeersDroneShowsAsAPuppetAndGoesWhenItDespawnsOrTheHostQuits()
+        {
+            var (a, b) = Lobby();
+            Assert.Contains("player 0 Alice", b.Do("players"));
+            a.Do("open 1");
+            a.Do("press 4");
+            Both(a, b, 1);
+            var seen = At(b.Do("scene"), "VELMENIX Mavic (player 0)");
+            Assert.Equal(1.5f, seen.z, 0);
+            a.Do("press 11");                                   // Remove drone
+            Both(a, b, 1);
+            Assert.DoesNotContain("VELMENIX Mavic (player 0)", b.Do("scene"));
+            a.Quit();
+            Thread.Sleep(100);
+            b.Do("wait 0.5");
+            b.Do("open 1");
+            b.Do("open 16");
+            Assert.Contains("Not in a Fusion lobby", b.Do("press 1"));   // Status
+            b.Quit();
+        }
+
+        [Fact]
+        public void HostRulesReachTheClientAndLimitItsDrone()
+        {
+            var (a, b) = Lobby("host_battery_minutes = 2.0\nhost_previews = false\n");
+            Both(a, b, 5);                                      // the host sends its rules every 4 s
+            b.Do("open 1");
+            b.Do("open 16");
+            Assert.Contains("Host rules active: battery 2 min", b.Do("press 1"));
+            b.Do("back");
+            Assert.Contains("[popup] Previews off", b.Do("open 13") + b.Do("press 1"));
+            b.Do("back");
+            b.Do("press 4");
+            Assert.Contains("label \"2'00\"\"", b.Do("wait 0.5") + b.Do("screen"));
+            // A host setting changed in its menu goes out again: Fusion host > Host rules > Battery life.
+            a.Do("open 1"); a.Do("open 16"); a.Do("open 2");
+            string page = a.Do("menu");
+            Assert.Contains("Battery life (min) = 2", page);
+            a.Do("set " + RowOf(page, "Battery life (min)") + " 5");
+            Both(a, b, 1);
+            b.Do("open 16");
+            Assert.Contains("battery 5 min", b.Do("press 1"));
+            a.Quit(); b.Quit();
+        }
+
+        [Fact]
+        public void ShootingAPeersDroneHitsItsOwner()
+        {
+            var (a, b) = Lobby();
+            a.Do("open 1");
+            a.Do("press 4");
+            Both(a, b, 1);
+            for (int i = 0; i < 10; i++) b.Do("fire");
+            Assert.Contains("[popup] Drone down", Both(b, a, 1) + a.Do("wait 0.1"));
+            a.Quit(); b.Quit();
+        }
+
+        [Fact]
+        public void FusionSyncOffKeepsTheDroneToItself()
+        {
+            var (a, b) = Lobby("fusion_sync = false\n");
+            a.Do("open 1");
+            a.Do("press 4");
+            Both(a, b, 1);
+            Assert.DoesNotContain("VELMENIX Mavic", b.Do("scene"));
+            a.Quit(); b.Quit();
+        }
+
+        [Fact]
+        public void AnotherDroneModAsksThePermissions()
+        {
+            // Solo, everything is allowed.
+            Assert.True(DronePermissions.CanFly("fpv") && DronePermissions.CanFly("mavic") && DronePermissions.CanPreview() && DronePermissions.BigExplosionsAllowed());
+        }
+
+        static int RowOf(string page, string name)
+        {
+            foreach (var l in page.Split('\n'))
+                if (l.Contains("] " + name)) return int.Parse(l.Trim().Split('.')[0]);
+            throw new Xunit.Sdk.XunitException(name + " is not on the page:\n" + page);
+        }
+    }
+}
