@@ -165,5 +165,24 @@ namespace MavicDrone.Tests
             Assert.Contains("Signal back", g.Do("wait 1") + g.Do("screen"), System.StringComparison.OrdinalIgnoreCase);
             g.Quit();
         }
+        [Fact]
+        public void CameraTiltZoomRecenterAndDropRumble()
+        {
+            var g = new GameRun();
+            g.Start();
+            g.Do("open 1");
+            g.Do("press 4");
+            g.Do("vr y=1");                                     // zoom in
+            Assert.Matches(@"label ""[2-9]\.\dx""", g.Do("wait 1") + g.Do("screen"));
+            g.Do("vr y=0 a=1");                                 // tilt down
+            Assert.Matches(@"label ""-\d+°""", g.Do("wait 0.5") + g.Do("screen"));
+            g.Do("vr a=0 rg=1 lt=1");                           // right grip + left trigger: recenter
+            Assert.Contains("View recentered", g.Do("wait 0.1") + g.Do("screen"), System.StringComparison.OrdinalIgnoreCase);
+            g.Do("vr none");
+            g.Do("vr rt=1");                                    // a full pull drops, with a buzz
+            g.Do("wait 0.1");
+            Assert.Contains("VR controllers 0.5", g.Do("rumble"));
+            g.Quit();
+        }
     }
 }
