@@ -137,5 +137,24 @@ namespace MavicDrone.Tests
             Assert.True(At(g.Do("scene"), "Mavic Drone").y < 0.5f);
             g.Quit();
         }
+
+        [Fact]
+        public void AMolotovLightsGroundFireThatSpreadsOnlyWhenFireIsOn()
+        {
+            int Fires(string settings, float seconds)
+            {
+                var g = Over(settings);
+                g.Do("open 12");
+                g.Do("press 8");                                // Molotov cocktail
+                g.Do("back");
+                g.Do("vr rt=1"); g.Do("wait 0.2"); g.Do("vr rt=0");
+                int n = Regex.Matches(g.Do("wait " + seconds) + g.Do("scene"), "VELMENIX Fire at").Count;
+                g.Quit();
+                return n;
+            }
+            Assert.Equal(0, Fires("", 4));
+            int early = Fires("fire_enabled = true\n", 4), later = Fires("fire_enabled = true\n", 20);
+            Assert.True(early > 0 && later > early, $"fires at 4 s {early}, at 20 s {later}");
+        }
     }
 }

@@ -114,5 +114,21 @@ namespace MavicDrone.Tests
                 if (l.Contains("] " + name)) return int.Parse(l.Trim().Split('.')[0]);
             throw new Xunit.Sdk.XunitException(name + " is not on the page:\n" + page);
         }
+
+        [Fact]
+        public void APeersDropFallsAsAReplicaAndItsBlastGoesOffHere()
+        {
+            var (a, b) = Lobby();
+            a.Do("open 1");
+            a.Do("press 4");
+            a.Do("vr ry=1 ly=1");
+            Both(a, b, 1.4f);
+            a.Do("vr rt=1");
+            string seen = Both(a, b, 0.5f) + b.Do("scene");
+            Assert.Contains("BWS VOG-25 drop round", seen);
+            Both(a, b, 3);
+            Assert.Contains("Mavic Scorch", b.Do("scene"));
+            a.Quit(); b.Quit();
+        }
     }
 }
