@@ -130,5 +130,21 @@ namespace MavicDrone.Tests
             Assert.Contains("Mavic Scorch", b.Do("scene"));
             a.Quit(); b.Quit();
         }
+
+        [Fact]
+        public void TheHostsPilotsPageDecidesWhoMayFly()
+        {
+            var (a, b) = Lobby();
+            Both(a, b, 5);
+            a.Do("open 1"); a.Do("open 16"); a.Do("open 3");
+            string page = a.Do("press 1") + a.Do("menu");       // Refresh player list
+            Assert.Contains("Alice (you): Mavic = On", page);
+            Assert.Contains("Bob: Mavic = On", page);
+            a.Do("set " + RowOf(page, "Bob: Mavic") + " off");
+            Both(a, b, 5);
+            b.Do("open 1");
+            Assert.Contains("[popup] Not allowed: The Fusion host hasn't made you a Mavic pilot.", b.Do("press 4"));
+            a.Quit(); b.Quit();
+        }
     }
 }
