@@ -144,6 +144,8 @@ namespace Game
                     case "join":
                         _out.WriteLine(LabFusion.Lobby.Join(int.Parse(w[1], Inv)) ? $"[Fusion] Joined the lobby on 127.0.0.1:{w[1]} as player {LabFusion.Lobby.LocalSmallId}" : "[Fusion] No lobby answers on 127.0.0.1:" + w[1]);
                         break;
+                    // Another drone mod (an FPV drone) taking the sticks, or letting go: the shared slot they both read.
+                    case "focus": AppDomain.CurrentDomain.SetData("VELMENIX.DroneFocus", w[1] == "none" ? null : w[1]); break;
                     case "players": foreach (var id in LabFusion.Player.PlayerIDManager.PlayerIDs) _out.WriteLine($"player {id.SmallID} {id.Metadata.Nickname.GetValue()}"); break;
                     case "unload": UnloadLevel(); break;
                     case "load": LoadLevel(); break;

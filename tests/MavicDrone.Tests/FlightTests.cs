@@ -184,5 +184,26 @@ namespace MavicDrone.Tests
             Assert.Contains("VR controllers 0.5", g.Do("rumble"));
             g.Quit();
         }
+        [Fact]
+        public void AnotherDroneTakingTheSticksHandsThemOver()
+        {
+            var g = new GameRun();
+            g.Start();
+            g.Do("open 1");
+            g.Do("press 4");
+            g.Do("wait 0.5");
+            Assert.Contains("[popup] FPV drone: Switched to the FPV drone.", g.Do("focus fpv") + g.Do("wait 0.1"));
+            g.Do("vr ry=1");
+            g.Do("wait 1");
+            Assert.Equal(1.5f, At(g.Do("scene"), "Mavic Drone").z, 1);   // the Mavic hovers
+            g.Do("vr none");
+            g.Do("focus none");
+            Assert.Contains("Flying the drone", g.Do("press 5"));
+            g.Do("wait 0.1");                                   // sticks at rest first: nothing held carries over
+            g.Do("vr ry=1");
+            g.Do("wait 1");
+            Assert.True(At(g.Do("scene"), "Mavic Drone").z > 3f);
+            g.Quit();
+        }
     }
 }
