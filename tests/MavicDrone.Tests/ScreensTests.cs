@@ -47,5 +47,28 @@ namespace MavicDrone.Tests
             Assert.Matches("label \"[0-9.]+ft\"", imperial);
             Assert.DoesNotContain("R-stick move", imperial);
         }
+        [Fact]
+        public void TheHeadsetScreenFollowsTheHeadOrStaysInTheWorld()
+        {
+            (float x, float y, float z) ScreenAfterTurn(string anchor, out string log)
+            {
+                var g = WithSettings($"vr_anchor = \"{anchor}\"\nvr_distance = 2.0\n");
+                g.Start();
+                g.Do("open 1");
+                log = g.Do("press 4") + g.Do("wait 0.5");
+                g.Do("look 90 0");
+                string s = g.Do("wait 1") + g.Do("scene");
+                g.Quit();
+                return anchor == "FirstPerson" ? default : At(s, "MavicDroneScreen");
+            }
+            var locked = ScreenAfterTurn("HeadLocked", out string lockedLog);
+            Assert.Contains("Headset screen on: HeadLocked, 1.5 m wide, 2.0 m in front of you.", lockedLog);
+            Assert.Equal(2f, locked.x, 1);                       // turned with the head
+            Assert.Equal(0f, locked.z, 1);
+            var world = ScreenAfterTurn("World", out _);
+            Assert.Equal(2f, world.z, 1);                        // stayed where it was put
+            ScreenAfterTurn("FirstPerson", out string fp);
+            Assert.Contains("Headset view: first person", fp);
+        }
     }
 }
