@@ -70,5 +70,22 @@ namespace MavicDrone.Tests
             ScreenAfterTurn("FirstPerson", out string fp);
             Assert.Contains("Headset view: first person", fp);
         }
+        [Fact]
+        public void TheCrosshairDrawsItsStyle()
+        {
+            string Centre(string style)
+            {
+                var g = WithSettings($"crosshair_style = \"{style}\"\ndesktop_mode = \"Fullscreen\"\n");
+                g.Start();
+                g.Do("open 1");
+                g.Do("press 4");
+                string s = g.Do("wait 0.5") + g.Do("screen");
+                g.Quit();
+                return s;
+            }
+            Assert.Contains("texture MavicWhite (x:959, y:502, width:2, height:32)", Centre("Cross"));     // the upper arm
+            Assert.Contains("texture MavicWhite (x:958, y:538, width:4, height:4)", Centre("Dot"));
+            Assert.Contains("texture MavicWhite (x:928, y:508, width:65, height:2)", Centre("Box"));      // the top edge
+        }
     }
 }
