@@ -139,6 +139,7 @@ namespace Game
                     case "walk": Level.Walk(F(w, 1), F(w, 2)); break;
                     case "fire": Level.Fire(); break;
                     case "scene": Level.Print(_out); break;
+                    case "hear": Hear(); break;
                     case "screen": foreach (var d in GUI.Drawn) _out.WriteLine(d); if (GUI.Drawn.Count == 0) _out.WriteLine("(the monitor shows the game)"); break;
                     case "host": LabFusion.Lobby.Host(int.Parse(w[1], Inv)); _out.WriteLine($"[Fusion] Hosting a lobby on 127.0.0.1:{w[1]}"); break;
                     case "join":
@@ -157,6 +158,18 @@ namespace Game
             {
                 _out.WriteLine("Bad command: " + line + " (" + ex.Message + ")");
             }
+        }
+
+        /// <summary>What the player hears: each playing sound, its volume, pitch and muffling (no audio is output).</summary>
+        void Hear()
+        {
+            var playing = UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.isPlaying && a.volume > 0f).ToList();
+            foreach (var a in playing)
+            {
+                var lp = a.GetComponent<AudioLowPassFilter>();
+                _out.WriteLine($"{a.gameObject.name}: {a.clip?.name} volume {a.volume:0.00} pitch {a.pitch:0.00}{(lp != null ? $" low-pass {lp.cutoffFrequency:0} Hz" : "")}{(a.loop ? " (loop)" : "")}");
+            }
+            if (playing.Count == 0) _out.WriteLine("(silence)");
         }
 
         static float F(string[] w, int i) => float.Parse(w[i], Inv);

@@ -156,5 +156,43 @@ namespace MavicDrone.Tests
             int early = Fires("fire_enabled = true\n", 4), later = Fires("fire_enabled = true\n", 20);
             Assert.True(early > 0 && later > early, $"fires at 4 s {early}, at 20 s {later}");
         }
+        static float Volume(string heard)
+        {
+            var m = Regex.Match(heard, @"Mavic motor volume ([\d.]+) pitch ([\d.]+)");
+            return m.Success ? float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 0f;
+        }
+
+        [Fact]
+        public void TheMotorSoundFollowsThrustAndDistance()
+        {
+            var g = new GameRun();
+            g.Start();
+            g.Do("open 1");
+            g.Do("press 4");
+            float hover = Volume(g.Do("wait 0.5") + g.Do("hear"));
+            g.Do("vr ly=1");
+            float climb = Volume(g.Do("wait 1") + g.Do("hear"));
+            Assert.True(hover > 0f && climb > hover, $"hover {hover}, climb {climb}");
+            g.Do("vr none");
+            g.Do("press 5");                                    // stop flying: heard from the body now
+            g.Do("walk 0 -150");
+            Assert.Contains("(silence)", g.Do("wait 0.5") + g.Do("hear"));   // past the hearing distance
+            g.Quit();
+        }
+
+        [Fact]
+        public void ATargetIsMarkedAtTheCrosshairAndCleared()
+        {
+            var g = Over();
+            g.Do("vr a=1");                                     // camera down at the ground
+            g.Do("wait 1");
+            g.Do("vr none");
+            g.Do("open 15");
+            string marked = g.Do("press 3") + g.Do("wait 0.1") + g.Do("screen");
+            Assert.Matches(@"Target marked \d+ m", marked);
+            Assert.Contains("label \"TGT ", marked);                  // the marker on the HUD
+            Assert.DoesNotContain("label \"TGT ", g.Do("press 4") + g.Do("wait 0.1") + g.Do("screen"));
+            g.Quit();
+        }
     }
 }
