@@ -138,7 +138,7 @@ namespace Game
                     case "look": Level.Look(F(w, 1), F(w, 2)); break;
                     case "walk": Level.Walk(F(w, 1), F(w, 2)); break;
                     case "fire": Level.Fire(); break;
-                    case "scene": Level.Print(_out); break;
+                    case "scene": if (w.Length > 1) Level.PrintTree(_out, string.Join(' ', w.Skip(1))); else Level.Print(_out); break;
                     case "hear": Hear(); break;
                     case "screen": foreach (var d in GUI.Drawn) _out.WriteLine(d); if (GUI.Drawn.Count == 0) _out.WriteLine("(the monitor shows the game)"); break;
                     case "host": LabFusion.Lobby.Host(int.Parse(w[1], Inv)); _out.WriteLine($"[Fusion] Hosting a lobby on 127.0.0.1:{w[1]}"); break;

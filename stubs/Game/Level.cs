@@ -231,5 +231,22 @@ namespace Game
             foreach (var n in Npcs) o.WriteLine($"{n.gameObject.name} health {n.behaviour.health.cur_hp:0.#}/{n.behaviour.health.maxHitPoints:0.#}");
             if (Prop) o.WriteLine($"{Prop.gameObject.name} health {Prop._health:0.#}/{Prop.maxHealth:0.#}{(Prop._isDead ? " (destroyed)" : "")}");
         }
+        /// <summary>One object's hierarchy: each part with position, scale, and its material's colour where it has one.</summary>
+        public void PrintTree(TextWriter o, string name)
+        {
+            var root = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.parent == null && t.gameObject.name == name);
+            if (root == null) { o.WriteLine("No object " + name); return; }
+            void Walk(Transform t, string indent)
+            {
+                Vector3 p = t.position, sc = t.lossyScale;
+                var r = t.gameObject.GetComponent<Renderer>();
+                var light = t.gameObject.GetComponent<Light>();
+                string look = r?.sharedMaterial != null ? $" color {r.sharedMaterial.color}" : "";
+                if (light != null) look += $" light {(light.enabled ? "on" : "off")} {light.color}";
+                o.WriteLine($"{indent}{t.gameObject.name} at ({p.x:0.00}, {p.y:0.00}, {p.z:0.00}) scale {sc.x:0.##}{look}{(t.gameObject.activeSelf ? "" : " (inactive)")}");
+                foreach (Transform c in t) Walk(c, indent + "  ");
+            }
+            Walk(root, "");
+        }
     }
 }

@@ -194,5 +194,28 @@ namespace MavicDrone.Tests
             Assert.DoesNotContain("label \"TGT ", g.Do("press 4") + g.Do("wait 0.1") + g.Do("screen"));
             g.Quit();
         }
+        [Fact]
+        public void TheDronesLookFollowsSizeColourGuardsAndLights()
+        {
+            string Look(string settings)
+            {
+                var g = WithSettings(settings);
+                g.Start();
+                g.Do("open 1");
+                g.Do("press 4");
+                string s = g.Do("wait 0.5") + g.Do("scene Mavic Drone");
+                g.Quit();
+                return s;
+            }
+            string plain = Look(""), dressed = Look("drone_scale = 2.0\ndrone_color = \"Red\"\nprop_guards = true\nnav_lights = false\n");
+            Assert.Contains("Mavic Drone at (-0.00, 1.70, 1.50) scale 1", plain);
+            Assert.Contains("Mavic Drone at (-0.00, 1.70, 1.50) scale 2", dressed);
+            Assert.Contains("Body at (-0.00, 1.70, 1.50) scale 0.09 color RGBA(0.420, 0.440, 0.470", plain);   // grey
+            Assert.Contains("color RGBA(0.580, 0.100, 0.100", dressed);                                      // red
+            Assert.DoesNotContain("Guard at", plain);
+            Assert.Equal(48, Regex.Matches(dressed, "Guard at").Count);                                       // 12 posts a rotor
+            Assert.Matches(@"Led0 at .* color RGBA\(1\.000, 0\.100", plain);                                  // lit
+            Assert.Matches(@"Led0 at .* color RGBA\(0\.000, 0\.000, 0\.000", dressed);                       // dark
+        }
     }
 }
