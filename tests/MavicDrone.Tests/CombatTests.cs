@@ -217,5 +217,27 @@ namespace MavicDrone.Tests
             Assert.Matches(@"Led0 at .* color RGBA\(1\.000, 0\.100", plain);                                  // lit
             Assert.Matches(@"Led0 at .* color RGBA\(0\.000, 0\.000, 0\.000", dressed);                       // dark
         }
+        [Fact]
+        public void ABlastAmongTheTargetsDestroysThemAndTrucksCookOff()
+        {
+            var g = WithSettings("target_distance = 8.0\npreview_distance = 8.0\nexplosion_type = \"Artillery_152mm\"\n");
+            g.Start();
+            g.Do("open 1");
+            g.Do("open 15");
+            g.Do("press 1");                                    // Spawn targets
+            g.Do("back");
+            g.Do("open 13");
+            g.Do("press 3");                                    // Real explosion in front of me
+            g.Do("wait 10");
+            g.Do("back");
+            g.Do("open 15");
+            var m = Regex.Match(g.Do("press 5"), @"blasts (\d+), NPC hits \d+, targets destroyed (\d+)");
+            Assert.True(m.Success);
+            Assert.True(int.Parse(m.Groups[1].Value) > 1, "no truck cooked off: " + m.Value);
+            Assert.True(int.Parse(m.Groups[2].Value) > 0, m.Value);
+            g.Do("press 6");                                    // Reset strike stats
+            Assert.Contains("blasts 0", g.Do("press 5"));
+            g.Quit();
+        }
     }
 }
