@@ -239,5 +239,19 @@ namespace MavicDrone.Tests
             Assert.Contains("blasts 0", g.Do("press 5"));
             g.Quit();
         }
+        [Fact]
+        public void AHandGrenadeGoesOffItsDelayAfterLanding()
+        {
+            var g = Over("hand_grenade_delay = 3.0\n");
+            g.Do("open 12");
+            g.Do("press 1");                                    // F-1
+            g.Do("back");
+            g.Do("vr rt=1"); g.Do("wait 0.2"); g.Do("vr rt=0");
+            string landed = g.Do("wait 2.5") + g.Do("scene");   // down after about 1.5 s, still ticking
+            Assert.Contains("BWS F-1 frag grenade", landed);
+            Assert.DoesNotContain("Mavic Scorch", landed);
+            Assert.Contains("Mavic Scorch", g.Do("wait 2.5") + g.Do("scene"));
+            g.Quit();
+        }
     }
 }
