@@ -140,6 +140,10 @@ namespace Game
                     case "fire": Level.Fire(); break;
                     case "scene": if (w.Length > 1) Level.PrintTree(_out, string.Join(' ', w.Skip(1))); else Level.Print(_out); break;
                     case "hear": Hear(); break;
+                    case "views":
+                        foreach (var (cam, seen) in UnityEngine.Rendering.RenderPipelineManager.Seen)
+                            _out.WriteLine($"{cam.gameObject.name} camera sees " + string.Join(", ", seen.GroupBy(r => r.transform.root.gameObject.name).Select(g => $"{g.Key} {g.Count()}")));
+                        break;
                     case "screen": foreach (var d in GUI.Drawn) _out.WriteLine(d); if (GUI.Drawn.Count == 0) _out.WriteLine("(the monitor shows the game)"); break;
                     case "host": LabFusion.Lobby.Host(int.Parse(w[1], Inv)); _out.WriteLine($"[Fusion] Hosting a lobby on 127.0.0.1:{w[1]}"); break;
                     case "join":

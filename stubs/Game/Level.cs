@@ -115,6 +115,7 @@ namespace Game
         {
             var h = Child(Rig, name, local).AddComponent<Hand>();
             h.manager = rm;
+            h.gameObject.AddComponent<MeshRenderer>();          // the avatar's hand
             return h;
         }
 

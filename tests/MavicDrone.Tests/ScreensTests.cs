@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 using static MavicDrone.Tests.FlightTests;
 
@@ -86,6 +87,28 @@ namespace MavicDrone.Tests
             Assert.Contains("texture MavicWhite (x:959, y:502, width:2, height:32)", Centre("Cross"));     // the upper arm
             Assert.Contains("texture MavicWhite (x:958, y:538, width:4, height:4)", Centre("Dot"));
             Assert.Contains("texture MavicWhite (x:928, y:508, width:65, height:2)", Centre("Box"));      // the top edge
+        }
+        [Fact]
+        public void YourHandsAndYourDroneAreHiddenFromTheViewsThatMustNotSeeThem()
+        {
+            (int eyeRig, int droneRig, bool droneSeesItself) Views(string settings)
+            {
+                var g = WithSettings(settings);
+                g.Start();
+                g.Do("open 1");
+                g.Do("press 4");
+                string v = g.Do("wait 1.5") + g.Do("views");
+                g.Quit();
+                int Count(string cam) { var m = Regex.Match(v, cam + @" camera sees .*PlayerRig (\d+)"); return m.Success ? int.Parse(m.Groups[1].Value) : 0; }
+                return (Count("Head"), Count("MavicCamera"), Regex.IsMatch(v, "MavicCamera camera sees .*Mavic Drone"));
+            }
+            var hidden = Views("");
+            var shown = Views("hide_body = false\nhide_own_drone = false\n");
+            Assert.Equal(2, hidden.droneRig);                    // the drone's camera still sees you
+            Assert.Equal(2, shown.droneRig);
+            Assert.Equal(shown.eyeRig - 2, hidden.eyeRig);       // your own view loses your two hands
+            Assert.False(hidden.droneSeesItself);
+            Assert.True(shown.droneSeesItself);
         }
     }
 }

@@ -304,14 +304,20 @@ namespace UnityEngine.Rendering
     {
         public static Il2CppSystem.Action<ScriptableRenderContext, Camera> beginCameraRendering { get; set; }
         public static Il2CppSystem.Action<ScriptableRenderContext, Camera> endCameraRendering { get; set; }
+        /// <summary>The renderers each camera drew in the last frame.</summary>
+        public static readonly Dictionary<Camera, List<Renderer>> Seen = new Dictionary<Camera, List<Renderer>>();
 
         /// <summary>Renders each enabled camera once: the begin and end callbacks go around it (the Game calls this each frame).</summary>
         public static void RenderCameras()
         {
+            Seen.Clear();
             foreach (var cam in Camera.allCameras.OrderBy(c => c.depth))
             {
                 Camera.current = cam;
                 beginCameraRendering?.Invoke(default, cam);
+                // What this camera draws: the renderers on, in its culling mask, not forced off.
+                Seen[cam] = Object.Live.OfType<Renderer>().Where(r => r.enabled && !r.forceRenderingOff && r.gameObject.activeInHierarchy
+                    && (cam.cullingMask & (1 << r.gameObject.layer)) != 0).ToList();
                 endCameraRendering?.Invoke(default, cam);
             }
             Camera.current = null;
