@@ -110,5 +110,28 @@ namespace MavicDrone.Tests
             Assert.False(hidden.droneSeesItself);
             Assert.True(shown.droneSeesItself);
         }
+        [Fact]
+        public void TheFeedLookFollowsItsSettings()
+        {
+            string Feed(string settings)
+            {
+                var g = WithSettings(settings);
+                g.Start();
+                g.Do("open 1");
+                g.Do("press 4");
+                string s = g.Do("wait 0.5") + g.Do("screen");
+                g.Quit();
+                return s;
+            }
+            string plain = Feed(""), styled = Feed("tint = \"NightGreen\"\nscanlines = true\ngrain = false\nvignette = false\n");
+            Assert.Contains("texture MavicFeed (x:1232, y:16, width:672, height:378) uv 0,0,1,1 color RGBA(1.000, 1.000, 1.000", plain);
+            Assert.Contains("texture MavicNoise", plain);
+            Assert.Contains("texture MavicVignette", plain);
+            Assert.DoesNotContain("texture MavicScanlines", plain);
+            Assert.Contains("texture MavicFeed (x:1232, y:16, width:672, height:378) uv 0,0,1,1 color RGBA(0.550, 1.000, 0.550", styled);   // night green
+            Assert.Contains("texture MavicScanlines", styled);
+            Assert.DoesNotContain("texture MavicNoise", styled);
+            Assert.DoesNotContain("texture MavicVignette", styled);
+        }
     }
 }
