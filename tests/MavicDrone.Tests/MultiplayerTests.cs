@@ -119,15 +119,21 @@ namespace MavicDrone.Tests
         public void APeersDropFallsAsAReplicaAndItsBlastGoesOffHere()
         {
             var (a, b) = Lobby();
+            b.Do("walk 1 10");                                  // Bob stands by NPC Ford
             a.Do("open 1");
             a.Do("press 4");
             a.Do("vr ry=1 ly=1");
-            Both(a, b, 1.4f);
+            Both(a, b, 1.5f);
+            a.Do("vr none");
+            Both(a, b, 2);                                      // it brakes over NPC Ford
             a.Do("vr rt=1");
             string seen = Both(a, b, 0.5f) + b.Do("scene");
             Assert.Contains("BWS VOG-25 drop round", seen);
             Both(a, b, 3);
-            Assert.Contains("Mavic Scorch", b.Do("scene"));
+            string there = b.Do("scene");
+            Assert.DoesNotContain("player health 100/100", there);  // the blast went off by Bob...
+            Assert.Contains("NPC Ford health 100/100", there);      // ...and hurt only him there
+            Assert.Contains("NPC Ford health 0/100", a.Do("scene"));
             a.Quit(); b.Quit();
         }
 
@@ -144,6 +150,32 @@ namespace MavicDrone.Tests
             Both(a, b, 5);
             b.Do("open 1");
             Assert.Contains("[popup] Not allowed: The Fusion host hasn't made you a Mavic pilot.", b.Do("press 4"));
+            a.Quit(); b.Quit();
+        }
+        [Fact]
+        public void AClientsSpawnsCountAgainstItsLimitAcrossARestart()
+        {
+            var (a, b) = Lobby("host_respawn_cooldown = 0.0\n");
+            Both(a, b, 5);
+            a.Do("open 1"); a.Do("open 16"); a.Do("open 3");
+            string page = a.Do("press 1") + a.Do("menu");
+            a.Do("set " + RowOf(page, "Bob: drones") + " 1");
+            Both(a, b, 5);
+            b.Do("open 1");
+            Assert.Contains("[popup] Drone spawned: That was your last drone (host rule).", b.Do("press 4"));
+            Both(a, b, 2);
+            b.Do("press 11");                                   // Remove drone
+            Both(a, b, 5);
+            Assert.Contains("[popup] No drones left", b.Do("press 4"));
+            Assert.Contains("Bob: used 1 - reset", a.Do("press 1") + a.Do("menu"));
+            a.Quit(); b.Quit();
+
+            // The host's list is in its settings: a new lobby still counts Bob's drone.
+            a.Start("--name", "Alice"); b.Start("--name", "Bob");
+            int port = Port();
+            a.Do("host " + port); b.Do("join " + port);
+            a.Do("open 1"); a.Do("open 16"); a.Do("open 3");
+            Assert.Contains("Bob: used 1 - reset", a.Do("press 1") + a.Do("menu"));
             a.Quit(); b.Quit();
         }
     }
