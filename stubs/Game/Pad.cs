@@ -1,4 +1,4 @@
-// The Game's hand on the XInput stand-in (stubs/xinput): plugs a pad in and holds its controls.
+// Part of the Game stand-in: its hand on the XInput stand-in (stubs/xinput), plugging a pad in and holding its controls.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
