@@ -253,5 +253,20 @@ namespace MavicDrone.Tests
             Assert.Contains("Mavic Scorch", g.Do("wait 2.5") + g.Do("scene"));
             g.Quit();
         }
+        [Fact]
+        public void WalkingIntoTheFireSetsThePlayerAlight()
+        {
+            var g = Over("fire_enabled = true\n");
+            g.Do("open 12");
+            g.Do("press 8");                                    // Molotov cocktail
+            g.Do("back");
+            g.Do("vr rt=1"); g.Do("wait 0.2"); g.Do("vr rt=0");
+            g.Do("wait 3");
+            g.Do("walk 0 11");
+            string o = g.Do("wait 2") + g.Do("scene");
+            Assert.Contains("[popup] You're on fire!", o);
+            Assert.DoesNotContain("player health 100/100", o);
+            g.Quit();
+        }
     }
 }
