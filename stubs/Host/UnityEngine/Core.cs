@@ -53,12 +53,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => Live.OfType<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            if (original is GameObject g) return (T)(Object)g.Clone(null);
-            if (original is Material m) return (T)(Object)new Material(m);
-            throw new NotSupportedException("Instantiate of " + typeof(T).Name);
-        }
     }
 
     public class GameObject : Object
@@ -145,17 +139,6 @@ namespace UnityEngine
             return go;
         }
 
-        internal GameObject Clone(Transform parent)
-        {
-            var copy = new GameObject(name + (parent == null ? "(Clone)" : "")) { layer = layer, activeSelf = activeSelf };
-            copy.transform.SetParent(parent, false);
-            copy.transform.localPosition = transform.localPosition;
-            copy.transform.localRotation = transform.localRotation;
-            copy.transform.localScale = transform.localScale;
-            foreach (var c in transform.Children.ToList()) c.gameObject.Clone(copy.transform);
-            return copy;
-        }
-
         internal override void DestroyNow()
         {
             if (Destroyed) return;
@@ -204,7 +187,6 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static ScriptableObject CreateInstance(Il2CppSystem.Type t) => (ScriptableObject)Activator.CreateInstance(t.Managed);
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
     public class Transform : Component, IEnumerable<Transform>
@@ -357,14 +339,12 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        public static int GetMask(params string[] names) => 0;
-        public static int NameToLayer(string n) => -1;
     }
 
     public static class Resources
     {
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Il2CppSystem.Type t) =>
-            new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Object>(Object.Live.Where(t.Managed.IsInstanceOfType).Concat(Shader.All.Where(t.Managed.IsInstanceOfType)).Distinct().ToArray());
+            new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Object>(Object.Live.Where(t.Managed.IsInstanceOfType).ToArray());
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
     }
 }
