@@ -197,16 +197,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void TheDronesLookFollowsSizeColourGuardsAndLights()
         {
-            string Look(string settings)
-            {
-                var g = WithSettings(settings);
-                g.Start();
-                g.Do("open 1");
-                g.Do("press 4");
-                string s = g.Do("wait 0.5") + g.Do("scene Mavic Drone");
-                g.Quit();
-                return s;
-            }
+            string Look(string settings) => SpawnAndRead(settings, "wait 0.5", "scene Mavic Drone");
             string plain = Look(""), dressed = Look("drone_scale = 2.0\ndrone_color = \"Red\"\nprop_guards = true\nnav_lights = false\n");
             Assert.Contains("Mavic Drone at (-0.00, 1.70, 1.50) scale 1", plain);
             Assert.Contains("Mavic Drone at (-0.00, 1.70, 1.50) scale 2", dressed);

@@ -26,6 +26,19 @@ namespace MavicDrone.Tests
             return g;
         }
 
+        /// <summary>A whole session with these settings: spawn the drone, then the commands; what they printed.</summary>
+        internal static string SpawnAndRead(string settings, params string[] commands)
+        {
+            var g = WithSettings(settings);
+            g.Start();
+            g.Do("open 1");
+            g.Do("press 4");
+            string s = "";
+            foreach (var c in commands) s += g.Do(c);
+            g.Quit();
+            return s;
+        }
+
         [Fact]
         public void SpawnPutsTheDroneInFrontFacingTheGazeOrSaysWhyNot()
         {

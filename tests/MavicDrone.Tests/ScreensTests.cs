@@ -30,17 +30,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void TheHudUsesTheChosenUnitsAndHidesWhatIsSwitchedOff()
         {
-            string Hud(string settings)
-            {
-                var g = WithSettings(settings);
-                g.Start();
-                g.Do("open 1");
-                g.Do("press 4");
-                g.Do("vr ry=1");
-                string s = g.Do("wait 1") + g.Do("screen");
-                g.Quit();
-                return s;
-            }
+            string Hud(string settings) => SpawnAndRead(settings, "vr ry=1", "wait 1", "screen");
             string metric = Hud(""), imperial = Hud("units = \"Imperial\"\nhud_controls_hint = false\n");
             Assert.Matches("label \"[0-9.]+m/s\"", metric);
             Assert.Contains("R-stick move", metric);
@@ -74,16 +64,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void TheCrosshairDrawsItsStyle()
         {
-            string Centre(string style)
-            {
-                var g = WithSettings($"crosshair_style = \"{style}\"\ndesktop_mode = \"Fullscreen\"\n");
-                g.Start();
-                g.Do("open 1");
-                g.Do("press 4");
-                string s = g.Do("wait 0.5") + g.Do("screen");
-                g.Quit();
-                return s;
-            }
+            string Centre(string style) => SpawnAndRead($"crosshair_style = \"{style}\"\ndesktop_mode = \"Fullscreen\"\n", "wait 0.5", "screen");
             Assert.Contains("texture MavicWhite (x:959, y:502, width:2, height:32)", Centre("Cross"));     // the upper arm
             Assert.Contains("texture MavicWhite (x:958, y:538, width:4, height:4)", Centre("Dot"));
             Assert.Contains("texture MavicWhite (x:928, y:508, width:65, height:2)", Centre("Box"));      // the top edge
@@ -93,12 +74,7 @@ namespace MavicDrone.Tests
         {
             (int eyeRig, int droneRig, bool droneSeesItself) Views(string settings)
             {
-                var g = WithSettings(settings);
-                g.Start();
-                g.Do("open 1");
-                g.Do("press 4");
-                string v = g.Do("wait 1.5") + g.Do("views");
-                g.Quit();
+                string v = SpawnAndRead(settings, "wait 1.5", "views");
                 int Count(string cam) { var m = Regex.Match(v, cam + @" camera sees .*PlayerRig (\d+)"); return m.Success ? int.Parse(m.Groups[1].Value) : 0; }
                 return (Count("Head"), Count("MavicCamera"), Regex.IsMatch(v, "MavicCamera camera sees .*Mavic Drone"));
             }
@@ -113,16 +89,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void TheFeedLookFollowsItsSettings()
         {
-            string Feed(string settings)
-            {
-                var g = WithSettings(settings);
-                g.Start();
-                g.Do("open 1");
-                g.Do("press 4");
-                string s = g.Do("wait 0.5") + g.Do("screen");
-                g.Quit();
-                return s;
-            }
+            string Feed(string settings) => SpawnAndRead(settings, "wait 0.5", "screen");
             string plain = Feed(""), styled = Feed("tint = \"NightGreen\"\nscanlines = true\ngrain = false\nvignette = false\n");
             Assert.Contains("texture MavicFeed (x:1232, y:16, width:672, height:378) uv 0,0,1,1 color RGBA(1.000, 1.000, 1.000", plain);
             Assert.Contains("texture MavicNoise", plain);
