@@ -102,8 +102,8 @@ internal sealed class DroneRig
             Loaded.RemoveAt(0);
             RefreshPayloadVisuals();
             var at = Model.PayloadMount != null ? Model.PayloadMount.position : Go.transform.position;
-            Log.Try("Payload detonation", () => FX.Explosion.Explode(at, 1f, -1, true, (int)Grenades.BlastOf(kind)));
             ShootDown("PAYLOAD HIT - DRONE DESTROYED");
+            Log.Try("Payload detonation", () => FX.Explosion.Explode(at, 1f, -1, true, (int)Grenades.BlastOf(kind)));
             return;
         }
 

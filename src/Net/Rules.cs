@@ -154,7 +154,7 @@ internal static class Rules
 
 	/// <summary>The per-level count for the local player. int.MaxValue when
 	/// nobody set one, so everything that reads this stays unchanged.</summary>
-	public static int DronesLeft => Current == null ? int.MaxValue
+	public static int DronesLeft => Current == null || Current.DronesLeft(MavicNet.LocalPlatformId) == int.MaxValue ? int.MaxValue
 		: Mathf.Max(0, Current.DronesLeft(MavicNet.LocalPlatformId) - _pendingSpawns);
     /// <summary>This player just spawned a drone. Host: the one place that
     /// actually knows, so it is told now. Everyone else: only this client

@@ -150,7 +150,12 @@ namespace Game
                         _out.WriteLine(LabFusion.Lobby.Join(int.Parse(w[1], Inv)) ? $"[Fusion] Joined the lobby on 127.0.0.1:{w[1]} as player {LabFusion.Lobby.LocalSmallId}" : "[Fusion] No lobby answers on 127.0.0.1:" + w[1]);
                         break;
                     // Another drone mod (an FPV drone) taking the sticks, or letting go: the shared slot they both read.
-                    case "focus": AppDomain.CurrentDomain.SetData("VELMENIX.DroneFocus", w[1] == "none" ? null : w[1]); break;
+                    case "focus":
+                        // Another drone mod asks the Mavic mod's permissions before it takes the sticks.
+                        if (w[1] != "none" && !MavicDrone.Net.DronePermissions.CanFly(w[1])) { _out.WriteLine(w[1] + ": not allowed to fly here"); break; }
+                        AppDomain.CurrentDomain.SetData("VELMENIX.DroneFocus", w[1] == "none" ? null : w[1]);
+                        _out.WriteLine(w[1] == "none" ? "sticks let go" : w[1] + " takes the sticks");
+                        break;
                     case "players": foreach (var id in LabFusion.Player.PlayerIDManager.PlayerIDs) _out.WriteLine($"player {id.SmallID} {id.Metadata.Nickname.GetValue()}"); break;
                     case "unload": UnloadLevel(); break;
                     case "load": LoadLevel(); break;

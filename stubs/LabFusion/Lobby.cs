@@ -1,6 +1,6 @@
 // Stand-in for a Fusion lobby between Game processes on this machine: the host listens on
 // 127.0.0.1:PORT, players join it there. Each player has a small id (the host 0) and a platform
-// id; module messages go through the host to the other players and reach their handlers on the
+// id made from their name, so it stays with them from lobby to lobby; module messages go through the host to the other players and reach their handlers on the
 // game's frame loop (Poll). When the host quits the lobby ends for everyone; when a player
 // quits the others see them leave.
 using System;
@@ -30,7 +30,7 @@ namespace LabFusion
         public static bool Active { get; private set; }
         public static bool IsHost { get; private set; }
         public static byte LocalSmallId { get; private set; }
-        public static ulong LocalPlatformId => 76561190000000000UL + LocalSmallId;
+        public static ulong LocalPlatformId => PlatformOf(LocalName);
         public static string LocalName { get; set; } = "Player";
         internal static List<PlayerID> Players = new List<PlayerID>();
 
@@ -60,7 +60,7 @@ namespace LabFusion
         public static bool Join(int port)
         {
             Leave();
-            var tcp = new TcpClient();
+            var tcp = new TcpClient { NoDelay = true };
             try { tcp.Connect(IPAddress.Loopback, port); }
             catch (SocketException) { return false; }
             _server = new Peer { Tcp = tcp, Out = new BinaryWriter(tcp.GetStream()) };
@@ -104,12 +104,20 @@ namespace LabFusion
 
         static PlayerID Id(byte small, string name) => new PlayerID
         {
-            SmallID = small, PlatformID = 76561190000000000UL + small,
+            SmallID = small, PlatformID = PlatformOf(name),
             Metadata = new PlayerMetadata { Nickname = new MetadataVariable(name), Username = new MetadataVariable(name) },
         };
 
+        static ulong PlatformOf(string name)
+        {
+            ulong h = 14695981039346656037UL; // FNV-1a: the same in every process
+            foreach (char c in name) h = (h ^ c) * 1099511628211UL;
+            return 76561190000000000UL + h % 10000000000UL;
+        }
+
         static void Accept(TcpClient tcp)
         {
+            tcp.NoDelay = true; // each message goes out whole at once
             var peer = new Peer { Tcp = tcp, Out = new BinaryWriter(tcp.GetStream()) };
             var r = new BinaryReader(tcp.GetStream());
             var (type, body) = ReadFrame(r);

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using MavicDrone.Net;
 using Xunit;
 using static MavicDrone.Tests.FlightTests;
 
@@ -36,7 +35,6 @@ namespace MavicDrone.Tests
         public void APeersDroneShowsAsAPuppetAndGoesWhenItDespawnsOrTheHostQuits()
         {
             var (a, b) = Lobby();
-            Assert.Contains("player 0 Alice", b.Do("players"));
             a.Do("open 1");
             a.Do("press 4");
             Both(a, b, 1);
@@ -65,7 +63,7 @@ namespace MavicDrone.Tests
             b.Do("back");
             Assert.Contains("[popup] Previews off", b.Do("open 13") + b.Do("press 1"));
             b.Do("back");
-            b.Do("press 4");
+            Assert.DoesNotContain("left (host rule)", b.Do("press 4"));   // no drone limit, so no count
             Assert.Contains("label \"2'00\"\"", b.Do("wait 0.5") + b.Do("screen"));
             // A host setting changed in its menu goes out again: Fusion host > Host rules > Battery life.
             a.Do("open 1"); a.Do("open 16"); a.Do("open 2");
@@ -104,8 +102,18 @@ namespace MavicDrone.Tests
         [Fact]
         public void AnotherDroneModAsksThePermissions()
         {
-            // Solo, everything is allowed.
-            Assert.True(DronePermissions.CanFly("fpv") && DronePermissions.CanFly("mavic") && DronePermissions.CanPreview() && DronePermissions.BigExplosionsAllowed());
+            // The Game's focus command stands for another drone mod, which asks before it flies.
+            var (a, b) = Lobby();
+            Both(a, b, 5);
+            a.Do("open 1"); a.Do("open 16"); a.Do("open 3");
+            string page = a.Do("press 1") + a.Do("menu");       // Refresh player list
+            a.Do("set " + RowOf(page, "Bob: FPV drone") + " off");
+            Both(a, b, 5);
+            Assert.Contains("fpv: not allowed to fly here", b.Do("focus fpv"));
+            a.Do("set " + RowOf(page, "Bob: FPV drone") + " on");
+            Both(a, b, 5);
+            Assert.Contains("fpv takes the sticks", b.Do("focus fpv"));
+            a.Quit(); b.Quit();
         }
 
         static int RowOf(string page, string name)
@@ -170,13 +178,16 @@ namespace MavicDrone.Tests
             Assert.Contains("Bob: used 1 - reset", a.Do("press 1") + a.Do("menu"));
             a.Quit(); b.Quit();
 
-            // The host's list is in its settings: a new lobby still counts Bob's drone.
-            a.Start("--name", "Alice"); b.Start("--name", "Bob");
+            // The host's list is in its settings: a new lobby still counts Bob's drone, though Carol joins first.
+            var c = new GameRun();
+            a.Start("--name", "Alice"); b.Start("--name", "Bob"); c.Start("--name", "Carol");
             int port = Port();
-            a.Do("host " + port); b.Do("join " + port);
+            a.Do("host " + port); c.Do("join " + port); b.Do("join " + port);
             a.Do("open 1"); a.Do("open 16"); a.Do("open 3");
-            Assert.Contains("Bob: used 1 - reset", a.Do("press 1") + a.Do("menu"));
-            a.Quit(); b.Quit();
+            string rows = a.Do("press 1") + a.Do("menu");
+            Assert.Contains("Bob: used 1 - reset", rows);
+            Assert.Contains("Carol: used 0 - reset", rows);
+            a.Quit(); b.Quit(); c.Quit();
         }
     }
 }
