@@ -55,7 +55,7 @@ internal static class MavicModel
             Log.Msg($"Loaded the Mavic 3 model ({v} vertices).");
         }
         catch (FileNotFoundException) { Log.Debug("No Mavic 3 model file, using the simple drone."); }
-        catch (Exception e) { _parts.Clear(); _markers.Clear(); Log.Error("The Mavic 3 model could not be read, using the simple drone.", e); }
+        catch (Exception e) { Log.Error("The Mavic 3 model could not be read, using the simple drone.", e); }
     }
 
     /// <summary>A marker of the drone model, or the fallback when the model has none by that name.</summary>
@@ -82,7 +82,7 @@ internal static class MavicModel
     /// count. Throws FileNotFoundException for a missing file and FormatException for a bad one.
     /// </summary>
     public static int ReadMeshFile(string file, string meshNamePrefix, List<Part> parts, Dictionary<string, Vector3> markers, out Vector3 min, out Vector3 max) =>
-        ReadMesh(file, ReadResource(file) ?? throw new FileNotFoundException("No embedded model " + file, file), meshNamePrefix, parts, markers, out min, out max);
+        ReadMesh(file, FX.FxAssets.ReadResource(file) ?? throw new FileNotFoundException("No embedded model " + file, file), meshNamePrefix, parts, markers, out min, out max);
 
     /// <summary>Reads the text of a model file (named 'file' in errors); as ReadMeshFile.</summary>
     internal static int ReadMesh(string file, byte[] bytes, string meshNamePrefix, List<Part> parts, Dictionary<string, Vector3> markers, out Vector3 min, out Vector3 max)
@@ -172,7 +172,7 @@ internal static class MavicModel
     /// <summary>An embedded PNG as a texture, or null when the file is missing or can't be decoded.</summary>
     public static Texture2D LoadTexture(string file, bool linear)
     {
-        byte[] bytes = ReadResource(file);
+        byte[] bytes = FX.FxAssets.ReadResource(file);
         if (bytes == null) return null;
         var t = new Texture2D(2, 2, TextureFormat.RGBA32, true, linear) { name = "Mavic " + file };
         if (!ImageConversion.LoadImage(t, bytes, false)) { Log.Warn("Could not decode " + file); return null; }
@@ -191,14 +191,5 @@ internal static class MavicModel
         if (normal != null && m.HasProperty("_BumpMap")) { m.SetTexture("_BumpMap", normal); m.EnableKeyword("_NORMALMAP"); }
         if (mask != null && m.HasProperty("_MetallicGlossMap")) m.SetTexture("_MetallicGlossMap", mask);
         return m;
-    }
-
-    private static byte[] ReadResource(string file)
-    {
-        using var s = typeof(MavicModel).Assembly.GetManifestResourceStream("MavicData." + file);
-        if (s == null) return null;
-        var ms = new MemoryStream();
-        s.CopyTo(ms);
-        return ms.ToArray();
     }
 }

@@ -15,7 +15,7 @@ namespace MavicDrone.FX
         private static bool _glowLooked;
 
         // Effect assets are embedded resources of the mod DLL.
-        private static byte[] ReadResource(string name)
+        internal static byte[] ReadResource(string name)
         {
             // Resource names are "MavicData." plus the file name, for example
             // "MavicData.FX_Spark.png"; a missing one yields null.

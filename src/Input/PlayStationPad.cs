@@ -32,9 +32,10 @@ internal static class PlayStationPad
         if (_stream == null && !Open(index)) return false;
         try
         {
-            // Reports arrive continuously; when none is waiting the last one still holds.
-            int n = _stream.Read(_buf, 0, _buf.Length);
-            if (n > 0 && Parse(_buf, n, _dualSense, out var s)) _last = s;
+            // Several hundred reports arrive a second, so all that wait (up to 64) are read and the
+            // newest kept; when none is waiting the last one still holds.
+            for (int i = 0, n; i < 64 && (n = _stream.Read(_buf, 0, _buf.Length)) > 0; i++)
+                if (Parse(_buf, n, _dualSense, out var s)) _last = s;
         }
         catch (TimeoutException) { }
         catch (Exception e)
@@ -82,6 +83,9 @@ internal static class PlayStationPad
     {
         s = default;
         if (length < 1) return false;
+        // A DualSense on Bluetooth sends a short 0x01 in the DualShock 4's order until its feature
+        // report 0x05 is read; only its USB 0x01 is 64 bytes long.
+        dualSense &= r[0] != 0x01 || length == 64;
         int o = r[0] == 0x01 ? 1 : r[0] == 0x11 && !dualSense ? 3 : r[0] == 0x31 && dualSense ? 2 : -1;
         if (o < 0 || length < o + (dualSense ? 10 : 9)) return false;
 

@@ -28,6 +28,12 @@ namespace MavicDrone.Tests
             Assert.Equal(200 / 255f, s.R2, 3);
             Assert.True(s.Up && s.Left && s.Triangle && s.R1 && !s.Touchpad);
 
+            // DualSense over Bluetooth before its feature report 0x05 is read: a short 0x01 in the
+            // DualShock 4's order. Triangle, d-pad left, R1 and Options.
+            var shortDs = new byte[] { 0x01, 128, 128, 128, 128, 0x06 | 0x80, 0x02 | 0x20, 0, 0, 0 };
+            Assert.True(PlayStationPad.Parse(shortDs, 10, true, out s));
+            Assert.True(s.Triangle && s.Left && !s.Up && s.R1 && s.Options && !s.L1 && !s.L3 && !s.R3 && !s.Circle);
+
             // A report of another kind, or one cut short, is not read.
             Assert.False(PlayStationPad.Parse(new byte[] { 0x05, 1, 2 }, 3, false, out _));
             Assert.False(PlayStationPad.Parse(ds4, 6, false, out _));
