@@ -10,7 +10,6 @@ namespace Il2CppSLZ.Marrow
     {
         public float max_Health { get; set; } = 100f;
         public float curr_Health { get; set; } = 100f;
-        public bool deathIsImminent => curr_Health <= 0f;
         public void TAKEDAMAGE(float damage) { curr_Health = Math.Max(0f, curr_Health - damage); }
     }
 
@@ -49,7 +48,6 @@ namespace Il2CppSLZ.Marrow
         public bool GetAButton() => aButton;
         public bool GetBButton() => bButton;
         public bool GetThumbStickDown() => thumbstickDown;
-        public bool GetMenuButton() => menuButton;
         /// <summary>The last haptic pulse asked for (strength, seconds).</summary>
         public (float Amplitude, float Duration) LastHaptic { get; private set; }
         public void HapticAction(float amplitude, float duration) => LastHaptic = (amplitude, duration);
@@ -103,7 +101,6 @@ namespace Il2CppSLZ.Marrow.PuppetMasta
     {
         public float maxHitPoints { get; set; } = 100f;
         public float cur_hp { get; set; } = 100f;
-        public bool Dead => cur_hp <= 0f;
         public void TakeDamage(int muscle, Combat.Attack attack) { if (attack != null) cur_hp = Math.Max(0f, cur_hp - attack.damage); }
     }
 

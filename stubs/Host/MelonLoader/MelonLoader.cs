@@ -40,7 +40,6 @@ namespace MelonLoader
     public abstract class MelonMod : MelonBase
     {
         public virtual void OnInitializeMelon() { }
-        public virtual void OnLateInitializeMelon() { }
         public virtual void OnUpdate() { }
         public virtual void OnFixedUpdate() { }
         public virtual void OnLateUpdate() { }
@@ -117,7 +116,6 @@ namespace MelonLoader
             return e;
         }
 
-        public MelonPreferences_Entry GetEntry(string identifier) => Entries.FirstOrDefault(x => x.Identifier == identifier);
 
         public void SaveToFile(bool printmsg = true) => MelonPreferences.Save();
     }
@@ -153,7 +151,6 @@ namespace MelonLoader
             return c;
         }
 
-        public static MelonPreferences_Category GetCategory(string identifier) => _categories.FirstOrDefault(x => x.Identifier == identifier);
 
         /// <summary>Writes every category: the ones made this run and the ones only read from the file.</summary>
         public static void Save()
@@ -170,10 +167,8 @@ namespace MelonLoader
             File.WriteAllText(FilePath, Toml.FromModel(_file));
         }
 
-        public static void Save_ToFile() => Save();
 
         /// <summary>Forgets what was read and made (the host starting afresh, as a new game process does).</summary>
-        public static void Reset() { _categories.Clear(); _file = null; }
     }
 }
 

@@ -31,7 +31,6 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Object u && u == this;
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name + " (" + GetType().Name + ")";
-        public int GetInstanceID() => (int)Pointer;
 
         public static void Destroy(Object o) => Destroy(o, 0f);
         public static void Destroy(Object o, float t)
@@ -40,7 +39,6 @@ namespace UnityEngine
             if (t <= 0f) o.DestroyNow();
             else o._destroyAt = Time.time + t;
         }
-        public static void DestroyImmediate(Object o) { if (!(o is null)) o.DestroyNow(); }
         public static void DontDestroyOnLoad(Object o) { }
 
         internal virtual void DestroyNow() { Destroyed = true; Live.Remove(this); }
@@ -143,9 +141,9 @@ namespace UnityEngine
         {
             if (Destroyed) return;
             foreach (var c in transform.Children.ToList()) c.gameObject.DestroyNow();
-            foreach (var c in _components.ToList()) c.DestroyNow();
             transform.SetParent(null, true);
-            base.DestroyNow();
+            base.DestroyNow(); // marked first, so its Transform goes with it
+            foreach (var c in _components.ToList()) c.DestroyNow();
         }
 
         internal void RemoveComponent(Component c) => _components.Remove(c);
@@ -200,8 +198,6 @@ namespace UnityEngine
         internal List<Transform> Children => _children;
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
-        public int childCount => _children.Count;
-        public Transform GetChild(int i) => _children[i];
         public Transform Find(string n)
         {
             var parts = n.Split('/');
@@ -229,13 +225,10 @@ namespace UnityEngine
             }
         }
         static float Div(float a, float b) => Math.Abs(b) < 1e-9f ? a : a / b;
-        public void SetAsLastSibling() { if (_parent != null) { _parent._children.Remove(this); _parent._children.Add(this); } }
-        public void DetachChildren() { foreach (var c in _children.ToList()) c.SetParent(null, true); }
 
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value.normalized; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -254,7 +247,6 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 
-        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
@@ -263,16 +255,8 @@ namespace UnityEngine
             Vector3 l = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;
             return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
-        public Vector3 InverseTransformVector(Vector3 v) { Vector3 l = Quaternion.Inverse(rotation) * v, s = lossyScale; return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z)); }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { _localPosition = p; localRotation = r; }
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void Translate(Vector3 d, Space s) => position += s == Space.Self ? rotation * d : d;
-        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
         public void Rotate(Vector3 euler, Space s)
         {
             Quaternion q = Quaternion.Euler(euler);
@@ -281,21 +265,6 @@ namespace UnityEngine
         }
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
         public void Rotate(float x, float y, float z, Space s) => Rotate(new Vector3(x, y, z), s);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space s)
-        {
-            if (s == Space.Self) localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
-        public void LookAt(Vector3 target, Vector3 up) { if ((target - position).sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(target - position, up); }
-        public void LookAt(Transform target) => LookAt(target.position);
     }
 
     public static class Time
@@ -309,29 +278,18 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
     }
 
     public static class Application
     {
         public static event Action<string> UrlOpened;
         public static void OpenURL(string url) { UrlOpened?.Invoke(url); }
-        public static bool isPlaying => true;
-        public static string version => "1.0";
-        public static int targetFrameRate { get; set; } = -1;
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-    }
-
-    public static class Debug
-    {
-        public static void Log(object o) => Console.WriteLine(o);
-        public static void LogWarning(object o) => Console.WriteLine(o);
-        public static void LogError(object o) => Console.WriteLine(o);
     }
 
     public struct LayerMask
@@ -351,16 +309,8 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-        public bool isLoaded => true;
-        public int buildIndex { get; internal set; }
-    }
-
+    // The mod names this namespace in a using and calls nothing in it.
     public static class SceneManager
     {
-        public static Scene Active = new Scene { name = "TestLevel" };
-        public static Scene GetActiveScene() => Active;
     }
 }

@@ -25,7 +25,6 @@ namespace UnityEngine
         public static Shader Register(string name) { var s = new Shader { name = name }; All.Add(s); return s; }
         public static Shader Find(string name) => All.FirstOrDefault(s => s.name == name && s);
         public bool isSupported => true;
-        public static int PropertyToID(string n) => n.GetHashCode();
     }
 
     public class Material : Object
@@ -42,18 +41,11 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => _props[n] = c;
         public Color GetColor(string n) => _props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
         public void SetFloat(string n, float f) => _props[n] = f;
-        public float GetFloat(string n) => _props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public void SetInt(string n, int i) => _props[n] = (float)i;
         public void SetTexture(string n, Texture t) => _props[n] = t;
         public Texture GetTexture(string n) => _props.TryGetValue(n, out var v) ? v as Texture : null;
-        public void SetVector(string n, Vector4 v) => _props[n] = v;
         public bool HasProperty(string n) => true;
         public void EnableKeyword(string k) => _keywords.Add(k);
-        public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
-        public void SetOverrideTag(string tag, string value) { }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public Vector2 mainTextureOffset { get; set; }
     }
 
     public class Texture : Object
@@ -70,24 +62,13 @@ namespace UnityEngine
         Color32[] _pixels;
         public TextureFormat format { get; }
         public bool Linear { get; }
-        public static Texture2D whiteTexture => new Texture2D(4, 4) { name = "white" };
-        public static Texture2D blackTexture => new Texture2D(4, 4) { name = "black" };
-        public Texture2D(int w, int h) : this(w, h, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int w, int h, TextureFormat f, bool mipChain) : this(w, h, f, mipChain, false) { }
         public Texture2D(int w, int h, TextureFormat f, bool mipChain, bool linear)
         {
             width = w; height = h; format = f; Linear = linear; _pixels = new Color32[w * h];
         }
         public void Reinitialize(int w, int h) { width = w; height = h; _pixels = new Color32[w * h]; }
-        public bool Resize(int w, int h) { Reinitialize(w, h); return true; }
         public void SetPixels32(Color32[] px) { if (px.Length == _pixels.Length) _pixels = (Color32[])px.Clone(); else throw new ArgumentException("Wrong pixel count"); }
-        public void SetPixels32(Il2CppStructArray<Color32> px) => SetPixels32(px.ToArray());
-        public void SetPixels(Color[] px) => SetPixels32(px.Select(c => (Color32)c).ToArray());
-        public void SetPixels(Il2CppStructArray<Color> px) => SetPixels(px.ToArray());
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => _pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-        public Color[] GetPixels() => _pixels.Select(c => (Color)c).ToArray();
         public void Apply() { }
         public void Compress(bool highQuality) { }
         public void Apply(bool updateMipmaps) { }
@@ -101,13 +82,10 @@ namespace UnityEngine
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool IsCreated() => _created;
-        bool _created;
         public RenderTexture(int w, int h, int depth) : this(w, h, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int w, int h, int depth, RenderTextureFormat f) { width = w; height = h; this.depth = depth; format = f; }
-        public bool Create() { _created = true; return true; }
-        public void Release() { _created = false; }
+        public bool Create() => true;
+        public void Release() { }
         public static RenderTexture active { get; set; }
     }
 
@@ -124,12 +102,7 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public int vertexCount => _vertices.Length;
         public void Clear() { _vertices = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); triangles = Array.Empty<int>(); colors = Array.Empty<Color>(); normals = Array.Empty<Vector3>(); }
-        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetUVs(int ch, List<Vector2> v) => uv = v.ToArray();
-        public void SetTriangles(List<int> t, int sub) => triangles = t.ToArray();
-        public void SetColors(List<Color> c) => colors = c.ToArray();
         public void RecalculateNormals() { normals = new Vector3[_vertices.Length]; }
-        public void RecalculateTangents() { }
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
@@ -164,8 +137,6 @@ namespace UnityEngine
         public Il2CppReferenceArray<Material> materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy && !forceRenderingOff;
-        public int sortingOrder { get; set; }
         public Bounds bounds
         {
             get
@@ -182,7 +153,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
-    public class LineRenderer : Renderer { }
 
     public class Light : Behaviour
     {
@@ -191,7 +161,6 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
-        public float spotAngle { get; set; } = 30f;
         public int cullingMask { get; set; } = ~0;
     }
 
@@ -210,7 +179,6 @@ namespace UnityEngine
     {
         public static Light sun { get; set; }
         public static Color ambientLight { get; set; } = Color.gray;
-        public static bool fog { get; set; }
     }
 
     public class Camera : Behaviour
@@ -221,14 +189,12 @@ namespace UnityEngine
         public static Camera main => Cameras.FirstOrDefault(c => c && c.isActiveAndEnabled && c.tag == "MainCamera");
         public static Camera current { get; internal set; }
         public static Camera[] allCameras => Cameras.Where(c => c && c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = ~0;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = Color.black;
         public RenderTexture targetTexture { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
@@ -236,16 +202,12 @@ namespace UnityEngine
         public bool stereoEnabled { get; set; }
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
         public CameraType cameraType { get; set; } = CameraType.Game;
-        public bool orthographic { get; set; }
         float _aspect = -1f;
         public float aspect
         {
             get => _aspect > 0f ? _aspect : targetTexture != null ? targetTexture.width / (float)Math.Max(1, targetTexture.height) : Screen.width / (float)Screen.height;
             set => _aspect = value;
         }
-        public void ResetAspect() => _aspect = -1f;
-        public int pixelWidth => targetTexture?.width ?? Screen.width;
-        public int pixelHeight => targetTexture?.height ?? Screen.height;
 
         /// <summary>Viewport position (0..1, y up) and depth along the view, as a pinhole camera sees a point.</summary>
         public Vector3 WorldToViewportPoint(Vector3 p)
@@ -255,14 +217,6 @@ namespace UnityEngine
             if (Math.Abs(l.z) < 1e-6f) l.z = 1e-6f;
             return new Vector3(0.5f + l.x / (l.z * t * aspect) * 0.5f, 0.5f + l.y / (l.z * t) * 0.5f, l.z);
         }
-        public Vector3 WorldToScreenPoint(Vector3 p) { Vector3 v = WorldToViewportPoint(p); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
-        public Ray ViewportPointToRay(Vector3 v)
-        {
-            float t = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var d = new Vector3((v.x - 0.5f) * 2f * t * aspect, (v.y - 0.5f) * 2f * t, 1f);
-            return new Ray(transform.position, transform.TransformDirection(d));
-        }
-        public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(new Vector3(s.x / pixelWidth, s.y / pixelHeight, 0));
         public void Render() { }
     }
 
@@ -352,8 +306,6 @@ namespace UnityEngine.Rendering
     public class VolumeParameter<T>
     {
         public T value { get; set; }
-        public bool overrideState { get; set; }
-        public void Override(T v) { value = v; overrideState = true; }
     }
     public class ClampedFloatParameter : VolumeParameter<float> { }
     public class FloatParameter : VolumeParameter<float> { }
@@ -364,17 +316,11 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing }
-
     public class UniversalAdditionalCameraData : Behaviour
     {
         public bool renderPostProcessing { get; set; }
         public LayerMask volumeLayerMask { get; set; } = 1;
-        public Transform volumeTrigger { get; set; }
         public bool stopNaN { get; set; }
-        public bool dithering { get; set; }
-        public AntialiasingMode antialiasing { get; set; }
-        public bool renderShadows { get; set; } = true;
     }
 
     public class ColorAdjustments : VolumeComponent

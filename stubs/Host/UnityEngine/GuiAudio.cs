@@ -33,7 +33,6 @@ namespace UnityEngine
         public TextAnchor alignment { get; set; }
         public bool richText { get; set; }
         public bool wordWrap { get; set; }
-        public bool clipping { get; set; }
         public GUIStyleState normal { get; } = new GUIStyleState();
         /// <summary>An estimate from the font size: glyphs about 0.55 of the size wide, lines 1.2 high.</summary>
         public Vector2 CalcSize(GUIContent c)
@@ -98,7 +97,6 @@ namespace UnityEngine
         public float spread { get; set; }
         public int priority { get; set; } = 128;
         public bool playOnAwake { get; set; } = true;
-        public bool mute { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
         public bool isPlaying { get; private set; }
         public float time { get; set; }
@@ -106,10 +104,7 @@ namespace UnityEngine
         public void Play() { isPlaying = true; _startedAt = Time.time; }
         public void Play(ulong delay) => Play();
         public void PlayDelayed(float delay) { isPlaying = true; _startedAt = Time.time + delay; }
-        public void PlayOneShot(AudioClip c) { }
-        public void PlayOneShot(AudioClip c, float v) { }
         public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
     }
 
     public class AudioLowPassFilter : Behaviour

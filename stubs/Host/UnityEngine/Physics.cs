@@ -42,13 +42,10 @@ namespace UnityEngine
         public RigidbodyInterpolation interpolation { get; set; }
         public bool detectCollisions { get; set; } = true;
         /// <summary>The speed lost in the last step's contacts (what an impact looks like to a caller).</summary>
-        internal float LastImpact;
         Vector3 _force, _torque;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 worldCenterOfMass => transform.position;
-        public void MovePosition(Vector3 p) => transform.position = p;
         public void MoveRotation(Quaternion q) => transform.rotation = q;
 
         public void AddForce(Vector3 f) => AddForce(f, ForceMode.Force);
@@ -64,7 +61,6 @@ namespace UnityEngine
             }
         }
         public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z));
-        public void AddRelativeForce(Vector3 f, ForceMode mode = ForceMode.Force) => AddForce(transform.rotation * f, mode);
         public void AddTorque(Vector3 t) => AddTorque(t, ForceMode.Force);
         public void AddTorque(Vector3 t, ForceMode mode)
         {
@@ -77,7 +73,6 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: angularVelocity += t; break;
             }
         }
-        public void AddRelativeTorque(Vector3 t, ForceMode mode = ForceMode.Force) => AddTorque(transform.rotation * t, mode);
         public void AddForceAtPosition(Vector3 f, Vector3 pos) => AddForceAtPosition(f, pos, ForceMode.Force);
         public void AddForceAtPosition(Vector3 f, Vector3 pos, ForceMode mode)
         {
@@ -97,7 +92,6 @@ namespace UnityEngine
 
         internal void Step(float dt)
         {
-            LastImpact = 0f;
             if (isKinematic || !gameObject.activeInHierarchy) { _force = _torque = Vector3.zero; return; }
             Vector3 v = velocity + (_force + (useGravity ? Physics.gravity : Vector3.zero)) * dt;
             v *= 1f / (1f + drag * dt);
@@ -263,8 +257,6 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : BoxCollider { }
-
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
@@ -356,12 +348,12 @@ namespace UnityEngine
             var own = rb.GetComponentsInChildren<Collider>().Where(c => c.Active && !c.isTrigger).ToList();
             if (own.Count == 0) return;
             var others = All(QueryTriggerInteraction.Ignore).Where(c => c.attachedRigidbody != rb).ToList();
-            float before = rb.velocity.magnitude;
             for (int iter = 0; iter < 2; iter++)
                 foreach (var mine in own)
-                    foreach (var (start, r) in mine.Spheres().ToList())
+                    for (int i = 0, count = mine.Spheres().Count(); i < count; i++)
                     {
-                        Vector3 centre = start;
+                        // Read anew: the pushes of the spheres before it moved the body.
+                        var (centre, r) = mine.Spheres().ElementAt(i);
                         foreach (var other in others)
                         {
                             if (_ignored.Contains((mine, other))) continue;
@@ -390,7 +382,6 @@ namespace UnityEngine
                             if (otherBody != null && !otherBody.isKinematic) otherBody.velocity += -n * Math.Max(0f, -into) * Math.Min(1f, rb.mass / (rb.mass + otherBody.mass));
                         }
                     }
-            rb.LastImpact = Math.Max(0f, before - rb.velocity.magnitude);
         }
 
         /// <summary>Runs one physics step: every awake body moves and meets what it touches.</summary>
@@ -405,6 +396,5 @@ namespace UnityEngine
     {
         public Vector3 origin, direction;
         public Ray(Vector3 o, Vector3 d) { origin = o; direction = d.normalized; }
-        public Vector3 GetPoint(float t) => origin + direction * t;
     }
 }
