@@ -1,3 +1,4 @@
+using System;
 using System.Text.RegularExpressions;
 using Xunit;
 using static MavicDrone.Tests.FlightTests;
@@ -11,10 +12,7 @@ namespace MavicDrone.Tests
         /// <summary>Spawns the drone and flies it 10 m up over NPC Ford's side of the level.</summary>
         static GameRun Over(string settings = "")
         {
-            var g = WithSettings(settings);
-            g.Start();
-            g.Do("open 1");
-            g.Do("press 4");
+            var g = Spawned(settings);
             g.Do("vr ry=1 ly=1");
             g.Do("wait 1.4");
             g.Do("vr none");
@@ -119,22 +117,32 @@ namespace MavicDrone.Tests
             Assert.Contains("[popup] Strike stats", g.Do("press 5"));
             g.Do("press 2");                                    // Remove targets
             Assert.DoesNotContain("Mavic Target ", g.Do("scene"));
+            Assert.Contains("No object Mavic Target Truck", g.Do("scene Mavic Target Truck"));
             g.Quit();
         }
 
         [Fact]
         public void ShotsBringTheDroneDown()
         {
-            var g = new GameRun();
-            g.Start();
-            g.Do("open 1");
-            g.Do("press 4");
+            var g = Spawned();
             g.Do("wait 0.5");
             string o = "";
             for (int i = 0; i < 10; i++) o += g.Do("fire");
             Assert.Contains("[popup] Drone down: Shot down by you", o);
             g.Do("wait 3");
             Assert.True(At(g.Do("scene"), "Mavic Drone").y < 0.5f);
+            g.Quit();
+        }
+
+        [Fact]
+        public void AShotIntoThePayloadSetsItOffAndSaysSo()
+        {
+            var g = Spawned();
+            g.Do("vr ly=1"); g.Do("wait 1"); g.Do("vr none"); g.Do("wait 2");
+            // From the head (1.7 m up) the player looks up at the payload mount, so the shot meets it from below.
+            var m = At(g.Do("scene Mavic Drone"), "PayloadMount");
+            g.Do(FormattableString.Invariant($"look 0 {-Math.Atan2(m.y - 1.7f, m.z) * 180 / Math.PI:0.0}"));
+            Assert.Contains("[popup] Drone down: Payload hit - drone destroyed", g.Do("fire") + g.Do("wait 0.5"));
             g.Quit();
         }
 
@@ -165,10 +173,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void TheMotorSoundFollowsThrustAndDistance()
         {
-            var g = new GameRun();
-            g.Start();
-            g.Do("open 1");
-            g.Do("press 4");
+            var g = Spawned();
             float hover = Volume(g.Do("wait 0.5") + g.Do("hear"));
             g.Do("vr ly=1");
             float climb = Volume(g.Do("wait 1") + g.Do("hear"));

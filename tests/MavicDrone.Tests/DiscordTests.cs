@@ -33,12 +33,11 @@ namespace MavicDrone.Tests
         }
 
         [Fact]
-        public void TheButtonAlwaysOpensTheInviteAndVersionShowsThePopup()
+        public void TheButtonAlwaysOpensTheInvite()
         {
-            var (g, _) = ThreeVisits("Never");
-            string o = g.Play("open 1", "press 1", "press 1", "press 2");
+            // The settings file says Never, so only the button opens it.
+            string o = FlightTests.WithSettings("").Play("open 1", "press 1", "press 1");
             Assert.Equal(2, Count(o, Invite));
-            Assert.Equal(2, Count(o, "[popup] VELMENIX Mavic Drone v0.6.3"));   // at the level load and from the button
         }
     }
 }

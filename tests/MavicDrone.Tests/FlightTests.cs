@@ -26,13 +26,20 @@ namespace MavicDrone.Tests
             return g;
         }
 
-        /// <summary>A whole session with these settings: spawn the drone, then the commands; what they printed.</summary>
-        internal static string SpawnAndRead(string settings, params string[] commands)
+        /// <summary>A game started with these settings and the drone spawned from the mod's page.</summary>
+        internal static GameRun Spawned(string settings = "")
         {
             var g = WithSettings(settings);
             g.Start();
             g.Do("open 1");
             g.Do("press 4");
+            return g;
+        }
+
+        /// <summary>A whole session with these settings: spawn the drone, then the commands; what they printed.</summary>
+        internal static string SpawnAndRead(string settings, params string[] commands)
+        {
+            var g = Spawned(settings);
             string s = "";
             foreach (var c in commands) s += g.Do(c);
             g.Quit();
@@ -76,10 +83,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void TheBodyHoldsStillWhileFlyingAndWalksAfter()
         {
-            var g = new GameRun();
-            g.Start();
-            g.Do("open 1");
-            g.Do("press 4");
+            var g = Spawned();
             g.Do("vr lx=1 ly=1 rx=1 a=1");   // sticks and jump go to the drone
             g.Do("wait 1");
             string s = g.Do("scene");
@@ -120,10 +124,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void ReturnHomeIsCancelledBySticksAndLandComesDown()
         {
-            var g = new GameRun();
-            g.Start();
-            g.Do("open 1");
-            g.Do("press 4");
+            var g = Spawned();
             g.Do("vr ry=1 ly=1");
             g.Do("wait 3");
             g.Do("vr none");
@@ -144,10 +145,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void BatteryWarnsReturnsAndRunsFlatThenRechargesNearThePlayer()
         {
-            var g = WithSettings("battery_minutes = 1.0\nrecharge_near_player = false\n");
-            g.Start();
-            g.Do("open 1");
-            g.Do("press 4");
+            var g = Spawned("battery_minutes = 1.0\nrecharge_near_player = false\n");
             g.Do("vr ry=1");
             g.Do("wait 2");
             g.Do("vr none");
@@ -156,10 +154,12 @@ namespace MavicDrone.Tests
             Assert.Contains("VR controllers 0.6", g.Do("rumble"));    // the low battery buzz
             Assert.Contains("Battery low - returning", g.Do("wait 4") + g.Do("screen"));
             Assert.Contains("[popup] Drone battery empty", g.Do("wait 8"));
-            // Settings > Drone > Battery & range > Recharge near you: back beside the player, it charges.
+            g.Do("wait 2");
+            for (int i = 0; i < 8; i++) Assert.True(At(g.Do("wait 0.25") + g.Do("scene Mavic Drone"), "Mavic Drone").y < 0.3f);   // it lies still
+            // Settings > Drone > Battery & range > Recharge near you: back beside the player, it charges at 5 %/s.
             foreach (var c in new[] { "open 17", "open 6", "open 1", "press 8" }) g.Do(c);
             g.Do("wait 5");
-            Assert.Matches(@"label ""[1-9]\d*%""", g.Do("screen"));
+            Assert.Matches(@"label ""[2-9]\d%""", g.Do("screen"));
             g.Quit();
         }
 
@@ -181,10 +181,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void CameraTiltZoomRecenterAndDropRumble()
         {
-            var g = new GameRun();
-            g.Start();
-            g.Do("open 1");
-            g.Do("press 4");
+            var g = Spawned();
             g.Do("vr y=1");                                     // zoom in
             Assert.Matches(@"label ""[2-9]\.\dx""", g.Do("wait 1") + g.Do("screen"));
             g.Do("vr y=0 a=1");                                 // tilt down
@@ -200,10 +197,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void AnotherDroneTakingTheSticksHandsThemOver()
         {
-            var g = new GameRun();
-            g.Start();
-            g.Do("open 1");
-            g.Do("press 4");
+            var g = Spawned();
             g.Do("wait 0.5");
             Assert.Contains("[popup] FPV drone: Switched to the FPV drone.", g.Do("focus fpv") + g.Do("wait 0.1"));
             g.Do("vr ry=1");

@@ -16,13 +16,12 @@ namespace MavicDrone.Tests
         [Fact]
         public void ReadsPartsMarkersAndBoundsOfAModelFile()
         {
-            string file = Path.Combine(Path.GetTempPath(), "mavic-" + Guid.NewGuid().ToString("N") + ".mavmesh");
-            File.WriteAllText(file, "mavmesh 1\n# a small drone\nmarker payload 0 -0.05 0\n" +
+            string text = "mavmesh 1\n# a small drone\nmarker payload 0 -0.05 0\n" +
                 "part body body 0 0 0 0 1 0 0 0\nv -0.1 0 -0.1 0 0\nv 0.1 0 -0.1 1 0\nv 0 0.05 0.1 0.5 1\nt 0 1 2\n" +
-                "part rotor1 body 0.15 0.02 0.15 0 1 0 -1 0.1\nv -0.1 0 0 0 0\nv 0.1 0 0 1 0\nv 0 0 0.01 0 1\nt 0 2 1\n");
+                "part rotor1 body 0.15 0.02 0.15 0 1 0 -1 0.1\nv -0.1 0 0 0 0\nv 0.1 0 0 1 0\nv 0 0 0.01 0 1\nt 0 2 1\n";
             var parts = new List<MavicModel.Part>();
             var markers = new Dictionary<string, Vector3>();
-            Assert.Equal(6, Read(File.ReadAllText(file), parts, markers, out var min, out var max));
+            Assert.Equal(6, Read(text, parts, markers, out var min, out var max));
             Assert.Equal(new[] { "body", "rotor1" }, parts.ConvertAll(p => p.Name));
             Assert.Equal(new Vector3(0.15f, 0.02f, 0.15f), parts[1].Pivot);
             Assert.Equal(-1f, parts[1].Spin);

@@ -10,10 +10,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void ThePcMonitorViewFollowsItsModeAndCornerAndShowsThermal()
         {
-            var g = WithSettings("desktop_mode = \"Off\"\n");
-            g.Start();
-            g.Do("open 1");
-            g.Do("press 4");
+            var g = Spawned("desktop_mode = \"Off\"\n");
             Assert.Contains("(the monitor shows the game)", g.Do("wait 0.3") + g.Do("screen"));
             g.Do("press 10");                                   // Thermal on
             foreach (var c in new[] { "open 17", "open 4", "open 2" }) g.Do(c);   // Settings > Camera & view > Screens

@@ -36,27 +36,31 @@ namespace MavicDrone.Tests
             var g = new GameRun();
             g.Start();
             Go(g, FlightPage);
-            Assert.Contains("Max speed (m/s) = 30", g.Do("set 4 99"));           // float, clamped to 1..30
+            g.Do("set 4 20");                                                   // float
             g.Do("set 11 Sport");                                               // enum, by name
             g.Do("press 1");                                                    // bool: Auto hover flips off
             g.Do("back");
             g.Do("open 2");
-            g.Do("set 17 7");                                                   // int: Gamepad slot, clamped to 0..3
+            g.Do("set 17 2");                                                   // int: Gamepad slot
             g.Do("wait 1");
             Assert.Contains("max_speed = 15", g.Prefs);                          // not yet: 1.5 s after the last change
             g.Do("wait 1");
             string saved = g.Prefs;
-            Assert.Contains("max_speed = 30", saved);
+            Assert.Contains("max_speed = 20", saved);
             Assert.Contains("flight_mode = \"Sport\"", saved);
             Assert.Contains("auto_hover = false", saved);
-            Assert.Contains("gamepad_index = 3", saved);
+            Assert.Contains("gamepad_index = 2", saved);
             g.Quit();
 
+            // The mod clamps what it reads: values past the limits in the file come back at them.
+            File.WriteAllText(g.UserData("MelonPreferences.cfg"), saved.Replace("max_speed = 20", "max_speed = 99").Replace("gamepad_index = 2", "gamepad_index = 7"));
             g.Start();
             string page = Go(g, FlightPage);
             Assert.Contains("Max speed (m/s) = 30", page);
             Assert.Contains("Flight mode = Sport", page);
             Assert.Contains("Auto hover = Off", page);
+            g.Do("back");
+            Assert.Contains("Gamepad slot = 3", g.Do("open 2"));
             g.Quit();
         }
 
