@@ -350,10 +350,12 @@ namespace UnityEngine
             var others = All(QueryTriggerInteraction.Ignore).Where(c => c.attachedRigidbody != rb).ToList();
             for (int iter = 0; iter < 2; iter++)
                 foreach (var mine in own)
-                    for (int i = 0, count = mine.Spheres().Count(); i < count; i++)
+                {
+                    Vector3 from = rb.transform.position;
+                    foreach (var (listed, r) in mine.Spheres().ToList())
                     {
-                        // Read anew: the pushes of the spheres before it moved the body.
-                        var (centre, r) = mine.Spheres().ElementAt(i);
+                        // The pushes of the spheres before it moved the body, and this sphere with it.
+                        Vector3 centre = listed + (rb.transform.position - from);
                         foreach (var other in others)
                         {
                             if (_ignored.Contains((mine, other))) continue;
@@ -382,6 +384,7 @@ namespace UnityEngine
                             if (otherBody != null && !otherBody.isKinematic) otherBody.velocity += -n * Math.Max(0f, -into) * Math.Min(1f, rb.mass / (rb.mass + otherBody.mass));
                         }
                     }
+                }
         }
 
         /// <summary>Runs one physics step: every awake body moves and meets what it touches.</summary>
