@@ -104,9 +104,7 @@ namespace MavicDrone.Tests
         {
             // The Game's focus command stands for another drone mod, which asks before it flies.
             var (a, b) = Lobby();
-            Both(a, b, 5);
-            a.Do("open 1"); a.Do("open 16"); a.Do("open 3");
-            string page = a.Do("press 1") + a.Do("menu");       // Refresh player list
+            string page = PilotsPage(a, b);
             a.Do("set " + RowOf(page, "Bob: FPV drone") + " off");
             Both(a, b, 5);
             Assert.Contains("fpv: not allowed to fly here", b.Do("focus fpv"));
@@ -114,6 +112,14 @@ namespace MavicDrone.Tests
             Both(a, b, 5);
             Assert.Contains("fpv takes the sticks", b.Do("focus fpv"));
             a.Quit(); b.Quit();
+        }
+
+        /// <summary>Once the rules went round, the host opens Fusion host > Pilots and refreshes the player list.</summary>
+        static string PilotsPage(GameRun a, GameRun b)
+        {
+            Both(a, b, 5);
+            a.Do("open 1"); a.Do("open 16"); a.Do("open 3");
+            return a.Do("press 1") + a.Do("menu");
         }
 
         static int RowOf(string page, string name)
@@ -149,9 +155,7 @@ namespace MavicDrone.Tests
         public void TheHostsPilotsPageDecidesWhoMayFly()
         {
             var (a, b) = Lobby();
-            Both(a, b, 5);
-            a.Do("open 1"); a.Do("open 16"); a.Do("open 3");
-            string page = a.Do("press 1") + a.Do("menu");       // Refresh player list
+            string page = PilotsPage(a, b);
             Assert.Contains("Alice (you): Mavic = On", page);
             Assert.Contains("Bob: Mavic = On", page);
             a.Do("set " + RowOf(page, "Bob: Mavic") + " off");
@@ -164,9 +168,7 @@ namespace MavicDrone.Tests
         public void AClientsSpawnsCountAgainstItsLimitAcrossARestart()
         {
             var (a, b) = Lobby("host_respawn_cooldown = 0.0\n");
-            Both(a, b, 5);
-            a.Do("open 1"); a.Do("open 16"); a.Do("open 3");
-            string page = a.Do("press 1") + a.Do("menu");
+            string page = PilotsPage(a, b);
             a.Do("set " + RowOf(page, "Bob: drones") + " 1");
             Both(a, b, 5);
             b.Do("open 1");
