@@ -825,7 +825,7 @@ internal sealed class DroneRig
         if (!topUp) { _nearFor = 0f; return; }
         if (_loadedOnce && !Rules.ReloadAllowed)
         { if (!_autoTold) { _autoTold = true; Say("RELOADING IS OFF (HOST)", 2f); } return; }
-        if (Rules.Limited && Rules.ReloadsLeft <= 0)
+        if (Rules.Limited && (_loadedOnce || Rules.FreeLoadUsed) && Rules.ReloadsLeft <= 0)
         { if (!_autoTold) { _autoTold = true; Say("NO RELOADS LEFT", 2f); } return; }
         _nearFor += dt;
         // Half a second of dwell, and the timer restarts after each attempt.
@@ -863,7 +863,7 @@ internal sealed class DroneRig
         if (Loaded.Count >= Rules.Capacity) return left;
         warn = true;
         if (_loadedOnce && !Rules.ReloadAllowed) return "RELOADING OFF (HOST)";
-        if (Rules.Limited && Rules.ReloadsLeft <= 0) return "NO RELOADS LEFT";
+        if (Rules.Limited && (_loadedOnce || Rules.FreeLoadUsed) && Rules.ReloadsLeft <= 0) return "NO RELOADS LEFT";
         if (Rules.ReloadNeedsPilot && PilotDistance > S.ReloadDistance)
             return $"RELOAD: FLY WITHIN {S.ReloadDistance.Value:0} M ({PilotDistance:0} M)" + (left != null ? "  " + left : "");
         warn = false;

@@ -207,8 +207,8 @@ namespace MavicDrone.FX
                 target = hit.point + hit.normal * 0.25f;
             else if (!InFrontOfPlayer((float)S.PreviewDistance, out target)) return;
             // The non-authority, preview call is not sent to peers, not counted in stats, and
-            // cannot harm anything.
-            Explode(target, 1f, authority: false, kind: kind, preview: true);
+            // cannot harm anything. Fires are forced to zero, as they burn for real.
+            Explode(target, 1f, 0, authority: false, kind: kind, preview: true);
             string name = ExplosionProfile.Get(kind).Name;
             rig?.Say("PREVIEW: " + name.ToUpperInvariant(), 2f);
             DroneManager.Notify("Explosion preview", name);

@@ -90,9 +90,9 @@ namespace MavicDrone.Screens
             // 2. Scanlines.
             if (S.Scanlines.Value)
             {
-                // The UV height counts tile repeats: a 1080-row feed repeats the 4-row tile 360
+                // The UV height counts tile repeats: a 1080-row feed repeats the 4-row tile 270
                 // times.
-                float lines = drone.Camera.Feed.height / 3f; // tile repeats
+                float lines = drone.Camera.Feed.height / 4f; // tile repeats
                 Quads.Add(new OverlayQuad
                 {
                     Tex = FeedTextures.Scanlines,

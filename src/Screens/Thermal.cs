@@ -146,7 +146,7 @@ internal static class Thermal
                    ?? cam.gameObject.AddComponent<UniversalAdditionalCameraData>();
         if (data == null) return;
         // Post processing only while on; the volume mask is the eye camera's plus our own layer.
-        bool post = on && _motion != null;
+        bool post = on;
         if (_go != null) _go.SetActive(on);
         if (data.renderPostProcessing != post) data.renderPostProcessing = post;
         if (post)

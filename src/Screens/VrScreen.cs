@@ -41,7 +41,8 @@ internal static class VrScreen
         }
         _quads.Clear(); _texts.Clear();
         if (_bezelMat != null) Object.Destroy(_bezelMat);
-        _bezelMat = null; _bezel = null; _eye = null;
+        if (_bezelMesh != null) Object.Destroy(_bezelMesh);
+        _bezelMat = null; _bezelMesh = null; _bezel = null; _eye = null;
     }
     private static bool _announced;
     private static bool _snapNext = true;
@@ -223,6 +224,7 @@ internal static class VrScreen
     /// </summary>
     private static Camera _eye;
     private static Material _bezelMat;
+    private static Mesh _bezelMesh;
     internal static Camera EyeCamera()
     {
         try
@@ -264,9 +266,8 @@ internal static class VrScreen
         _root.layer = 5; // UI, so it is left alone by culling that ignores the rest
         Object.DontDestroyOnLoad(_root);
 
-        Mesh m;
         // Queue order sets draw order: bezel 4000, feed layers 4001 upward, HUD text 4600.
-        _bezel = MakeQuad("Bezel", out m, out _bezelMat, 4000);
+        _bezel = MakeQuad("Bezel", out _bezelMesh, out _bezelMat, 4000);
         Materials.SetColor(_bezelMat, new Color(0.02f, 0.02f, 0.025f, 0.95f));
     }
 

@@ -66,7 +66,7 @@ namespace MavicDrone.Tests
         [Fact]
         public void PreviewsShowTheSelectedTypeEachTypeAndThePickedOne()
         {
-            var g = new GameRun();
+            var g = WithSettings("fire_enabled = true\n");
             g.Start();
             g.Do("open 1");
             g.Do("open 13");
@@ -78,10 +78,16 @@ namespace MavicDrone.Tests
             Assert.Contains("Shahed-136 warhead  (big)", each);
             g.Do("wait 1");
             Assert.Contains("[popup] Explosion preview: M433 HEDP", g.Do("press 23"));
+            g.Do("wait 1");
+            Assert.Contains("[popup] Explosion preview: Molotov", g.Do("press 15"));
+            Assert.DoesNotContain("VELMENIX Fire at", g.Do("wait 0.5") + g.Do("scene"));   // a preview lights no real fire
             // Picking a type in the settings shows it off: Settings > Weapons & effects > Explosions > Preview type.
             foreach (var c in new[] { "back", "back", "open 17", "open 5", "open 2" }) g.Do(c);
             g.Do("wait 1");
             Assert.Contains("[popup] Explosion preview: VOG-25 TBG thermobaric", g.Do("set 1 VOG25_TBG"));
+            Assert.DoesNotContain("[popup]", g.Do("set 1 VOG25_Grenade"));   // waits out the cooldown, and then
+            g.Do("host " + (40000 + new Random().Next(20000)));               // hosting turns previews off (host_previews)
+            Assert.Single(Regex.Matches(g.Do("wait 1"), @"\[popup\] Previews off"));
             g.Quit();
         }
 
