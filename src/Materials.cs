@@ -130,7 +130,7 @@ namespace MavicDrone
             var m = new Material(OverlayShader);
             m.name = "MavicOverlay";
             // With no texture the white one is used, so the colour alone decides the tint.
-            m.mainTexture = tex != null ? tex : (Texture)White;
+            m.mainTexture = tex != null ? tex : White;
             SetColor(m, color);
             m.renderQueue = renderQueue;
             m.hideFlags = HideFlags.DontUnloadUnusedAsset;
@@ -141,7 +141,7 @@ namespace MavicDrone
         public static Material Lit(Color color)
         {
             Shader s = LitShader;
-            var m = new Material(s != null ? s : (Shader)OverlayShader);
+            var m = new Material(s != null ? s : OverlayShader);
             m.name = "MavicBody";
             // Belt and braces: LitMAS reads both _BaseMap and _MainTex.
             foreach (string n in new[] { "_BaseMap", "_MainTex" })

@@ -50,8 +50,8 @@ namespace MavicDrone
             {
                 Notifier.Send(new Notification
                 {
-                    Title = (NotificationText)("VELMENIX Mavic Drone v" + Version),
-                    Message = (NotificationText)("Built " + BuildDate + "\n" + VersionName),
+                    Title = "VELMENIX Mavic Drone v" + Version,
+                    Message = "Built " + BuildDate + "\n" + VersionName,
                     ShowTitleOnPopup = true,
                     PopupLength = 4f,
                     Type = NotificationType.Information

@@ -409,7 +409,7 @@ namespace MavicDrone.Drone
 
             // Stabilised, body pitch and roll never reach the picture. The head yaw is applied
             // before pitch, so pitching happens in the yawed frame.
-            var orientation = ((bool)S.Stabilize ? yawRotation : bodyRotation)
+            var orientation = (S.Stabilize ? yawRotation : bodyRotation)
                               * Quaternion.Euler(0f, yaw, 0f)
                               * Quaternion.Euler(localPitch, 0f, roll);
 

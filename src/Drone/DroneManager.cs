@@ -95,7 +95,7 @@ namespace MavicDrone.Drone
             if (forward.sqrMagnitude < 0.01f) forward = Vector3.forward;
             forward.Normalize();
 
-            Vector3 spawnPos = head.position + forward * (float)S.SpawnDistance;
+            Vector3 spawnPos = head.position + forward * S.SpawnDistance;
             // Face the way the player is looking when the drone appears, so flying forward
             // follows the gaze instead of the drone having to be turned around first.
             Log.Step("spawning drone");
@@ -170,8 +170,8 @@ namespace MavicDrone.Drone
 
             // Start gentle: whatever the sticks were doing at the frame of the switch doesn't carry over.
             Input.DroneInput.Clear();
-            Input.PlayerLock.Update(on && (bool)S.BlockPlayerInput);
-            Input.TurnLock.Update(on && (bool)S.BlockPlayerInput);
+            Input.PlayerLock.Update(on && S.BlockPlayerInput);
+            Input.TurnLock.Update(on && S.BlockPlayerInput);
             VrScreen.OnPilotChanged(on);
 
             if (on)
@@ -198,8 +198,8 @@ namespace MavicDrone.Drone
 
             // This is refreshed every frame, so a change to BlockPlayerInput takes effect
             // mid-flight.
-            Input.PlayerLock.Update(Piloting && (bool)S.BlockPlayerInput);
-            Input.TurnLock.Update(Piloting && (bool)S.BlockPlayerInput);
+            Input.PlayerLock.Update(Piloting && S.BlockPlayerInput);
+            Input.TurnLock.Update(Piloting && S.BlockPlayerInput);
 
             // Another drone took the controls: give them up, the Mavic hovers where it is.
             if (Piloting && Input.DroneFocus.OtherActive("mavic"))
@@ -217,7 +217,7 @@ namespace MavicDrone.Drone
 
             OwnDroneHider.Update(dt);
 
-            Thermal.Update(Piloting || !(bool)S.VrOnlyWhenPiloting ? Current?.Camera.Cam : null, dt);
+            Thermal.Update(Piloting || !S.VrOnlyWhenPiloting ? Current?.Camera.Cam : null, dt);
 
             if (Current == null) return;
             var go = Current.Go;
@@ -268,7 +268,7 @@ namespace MavicDrone.Drone
         public static void Notify(string title, string message)
         {
             // With notifications off, every pop-up is dropped, refusals included.
-            if (!(bool)S.Notifications) return;
+            if (!S.Notifications) return;
             // Pop-ups are sent through Log.Safe, so a failure is logged instead of breaking the caller.
             Log.Safe("Pop-up message", () =>
                 BoneLib.Notifications.Notifier.Send(new BoneLib.Notifications.Notification

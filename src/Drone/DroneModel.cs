@@ -115,7 +115,7 @@ namespace MavicDrone.Drone
             CameraMount = new Vector3(0f, -0.045f, 0.1f);
             ColliderCenter = Vector3.zero;
             ColliderSize = new Vector3(0.42f, 0.1f, 0.36f);
-            var body = Materials.Lit(ColorOf((DroneColor)S.BodyColor.Value));
+            var body = Materials.Lit(ColorOf(S.BodyColor.Value));
             var dark = Materials.Lit(new Color(0.05f, 0.05f, 0.06f));
             var metal = Materials.Lit(new Color(0.12f, 0.12f, 0.13f));
             // Tracked so Destroy frees them.
@@ -154,7 +154,7 @@ namespace MavicDrone.Drone
                 // same way.
                 RotorDirs.Add(i % 3 == 0 ? 1f : -1f);
 
-                if ((bool)S.PropGuards)
+                if (S.PropGuards)
                     Guard(p, 0.12f, dark);
 
                 // Skid foot under the arm end.
@@ -180,7 +180,7 @@ namespace MavicDrone.Drone
         /// <summary>Builds the Mavic 3 under Root, along with everything else the rig needs from a model.</summary>
         private void BuildReal()
         {
-            var body = MavicModel.BodyMaterial(TintOf((DroneColor)S.BodyColor.Value));
+            var body = MavicModel.BodyMaterial(TintOf(S.BodyColor.Value));
             var glass = MavicModel.GlassMaterial();
 
             // The gimbal and its camera stay level separately from the body.
@@ -210,7 +210,7 @@ namespace MavicDrone.Drone
                     Rotors.Add(pivot);
                     // A Spin of zero counts as +1.
                     RotorDirs.Add(part.Spin >= 0f ? 1f : -1f);
-                    if ((bool)S.PropGuards)
+                    if (S.PropGuards)
                         Guard(part.Pivot, part.Radius + 0.012f, body);
                     continue;
                 }

@@ -176,7 +176,7 @@ internal sealed class DroneRig
         // Damage only inside 70% of the reach (k > 0.3). Example: k 0.5 with 100 health takes 25.
         if (k > 0.3f && !Downed)
         {
-            Health -= (int)S.DroneHealth * 0.5f * k;
+            Health -= S.DroneHealth * 0.5f * k;
             if (Health <= 0f) ShootDown("DRONE DESTROYED BY THE BLAST");
             else Say("BLAST DAMAGE", 1.5f);
         }

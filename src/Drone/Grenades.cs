@@ -164,7 +164,7 @@ internal static class Grenades
     {
         var list = new List<GrenadeKind>();
         for (var k = GrenadeKind.F1; (int)k < Grenades.FirstCustom; k++) list.Add(k);
-        if ((bool)Rules.ModGrenades)
+        if (Rules.ModGrenades)
             for (var k = GrenadeKind.Custom1; (int)k <= Grenades.LastCustom; k++)
                 if (!string.IsNullOrEmpty(BarcodeOf(k))) list.Add(k);
         return list;
@@ -343,7 +343,7 @@ internal static class Grenades
             {
                 // The velocity is applied once the crate has spawned. Only the first rigidbody
                 // found in it receives it.
-                HelperMethods.SpawnCrate(code, pos, rot, Vector3.one * (float)Settings.S.CustomSpawnScale, true, go =>
+                HelperMethods.SpawnCrate(code, pos, rot, Vector3.one * Settings.S.CustomSpawnScale, true, go =>
                 {
                     if (go == null) return;
                     var body = go.GetComponentInChildren<Rigidbody>();
@@ -403,7 +403,7 @@ internal static class Grenades
         if (ignore != null) Physics.IgnoreCollision(capsule, ignore);
 
         var rb = root.AddComponent<Rigidbody>();
-        rb.mass = d.Mass * (float)Settings.S.MunitionWeight;
+        rb.mass = d.Mass * Settings.S.MunitionWeight;
         rb.drag = d.Fins ? 0.04f : 0.02f;
         rb.angularDrag = d.Fins ? 0.6f : 0.08f;
         rb.interpolation = RigidbodyInterpolation.Interpolate;
@@ -418,7 +418,7 @@ internal static class Grenades
         // round.
         var rng = new System.Random((int)(pos.x * 1000) ^ (int)(pos.z * 1000) ^ (int)kind);
         Vector3 RandUnit() => new((float)rng.NextDouble() * 2 - 1, (float)rng.NextDouble() * 2 - 1, (float)rng.NextDouble() * 2 - 1);
-        if ((bool)Settings.S.RealisticFall)
+        if (Settings.S.RealisticFall)
         {
             // Finned rounds start with a little spin and let the fins point
             // them; the rest tumble.
@@ -433,7 +433,7 @@ internal static class Grenades
         _live.Add(new Live
         {
             Go = root, Rb = rb, Kind = kind, LastVelocity = velocity,
-            Remote = remote, Dud = !remote && kind != GrenadeKind.Training && UnityEngine.Random.value < (float)Settings.S.DudChance,
+            Remote = remote, Dud = !remote && kind != GrenadeKind.Training && UnityEngine.Random.value < Settings.S.DudChance,
             // Each round is given its own spin direction and rate, so a salvo
             // does not fall in step.
             RollRate = (rng.NextDouble() < 0.5 ? -1f : 1f) * UnityEngine.Mathf.Lerp(0.30f, 0.50f, (float)rng.NextDouble()),
@@ -524,11 +524,11 @@ internal static class Grenades
     {
         float speed = v.magnitude;
         if (!d.Fins) return;
-        if (!(bool)Settings.S.RealisticFall)
+        if (!Settings.S.RealisticFall)
         {
             // Arcade: the round turns into its fall once it has any way on,
             // fast enough to watch, and never spins against that heading.
-            if ((bool)Settings.S.FinStabilized && speed > 1.4f)
+            if (Settings.S.FinStabilized && speed > 1.4f)
             {
                 // speed > 1.4 guarantees a non-zero direction for LookRotation. The current up
                 // vector keeps the round's roll.
@@ -542,7 +542,7 @@ internal static class Grenades
         }
         // Below 0.5 m/s the flow direction v / speed is too noisy to steer by. This also keeps the
         // division away from zero.
-        if (!(bool)Settings.S.FinStabilized || speed < 0.5f) return;
+        if (!Settings.S.FinStabilized || speed < 0.5f) return;
 
         var nose = l.Go.transform.forward;
         var flow = v / speed;

@@ -205,7 +205,7 @@ namespace MavicDrone.FX
             var rig = DroneManager.Current;
             if (DroneManager.Piloting && rig != null && rig.AimPoint(400f, out var hit))
                 target = hit.point + hit.normal * 0.25f;
-            else if (!InFrontOfPlayer((float)S.PreviewDistance, out target)) return;
+            else if (!InFrontOfPlayer(S.PreviewDistance, out target)) return;
             // The non-authority, preview call is not sent to peers, not counted in stats, and
             // cannot harm anything. Fires are forced to zero, as they burn for real.
             Explode(target, 1f, 0, authority: false, kind: kind, preview: true);
@@ -231,7 +231,7 @@ namespace MavicDrone.FX
             var rig = DroneManager.Current;
             if (DroneManager.Piloting && rig != null && rig.AimPoint(400f, out var hit))
                 target = hit.point + hit.normal * 0.1f;
-            else if (!InFrontOfPlayer((float)S.PreviewDistance, out target)) return;
+            else if (!InFrontOfPlayer(S.PreviewDistance, out target)) return;
             // This calls Explode directly, so unlike Preview it has no cooldown and no
             // big-explosion check. Fires are forced to zero.
             Explode(target, 1f, 0, false, 16, true, smokeKind);

@@ -134,7 +134,7 @@ internal static class FxParticles
 
         try
         {
-            _onBeginCamera = (Il2CppSystem.Action<ScriptableRenderContext, Camera>)new Action<ScriptableRenderContext, Camera>(OnBeginCamera);
+            _onBeginCamera = new Action<ScriptableRenderContext, Camera>(OnBeginCamera);
             RenderPipelineManager.beginCameraRendering += _onBeginCamera;
             Log.Msg("Smoke/fire: facing every camera.");
         }
@@ -422,16 +422,16 @@ internal static class FxParticles
 
         // Gusts: the direction wanders and the strength swells on slow noise.
         _gustT += dt;
-        float theta = ((float)S.SmokeWindDirection + (Mathf.PerlinNoise(_gustT * 0.05f, 3.3f) - 0.5f) * 40f) * Mathf.Deg2Rad;
+        float theta = (S.SmokeWindDirection + (Mathf.PerlinNoise(_gustT * 0.05f, 3.3f) - 0.5f) * 40f) * Mathf.Deg2Rad;
         float gustMul = 0.55f + 0.9f * Mathf.PerlinNoise(_gustT * 0.22f, 9.1f);
-        var gust = new Vector3(Mathf.Sin(theta), 0, Mathf.Cos(theta)) * (float)S.SmokeWind * gustMul;
+        var gust = new Vector3(Mathf.Sin(theta), 0, Mathf.Cos(theta)) * S.SmokeWind * gustMul;
 
         // The map wind adds to it, capped at 6 m/s.
         var mapWind = Vector3.zero;
         if (S.WindEnabled)
         {
-            float a = (float)S.WindDirection * Mathf.Deg2Rad;
-            mapWind = new Vector3(Mathf.Sin(a), 0, Mathf.Cos(a)) * Mathf.Min(6f, (float)S.WindStrength * 0.6f);
+            float a = S.WindDirection * Mathf.Deg2Rad;
+            mapWind = new Vector3(Mathf.Sin(a), 0, Mathf.Cos(a)) * Mathf.Min(6f, S.WindStrength * 0.6f);
         }
 
         // Frame-rate independent smoothing with a time constant of 1/1.5 ≈ 0.67 s.

@@ -186,7 +186,7 @@ public static class DroneInput
         InputMode mode = S.Input.Value;
         // Only the devices the mode uses are polled.
         if (mode != InputMode.Gamepad) questConnected = QuestControllers.TryRead(out quest);
-        if (mode != InputMode.QuestControllers) pad_ = Gamepad.TryRead((int)S.GamepadIndex, out pad);
+        if (mode != InputMode.QuestControllers) pad_ = Gamepad.TryRead(S.GamepadIndex, out pad);
 
         RawInput raw;
         switch (mode)
@@ -370,13 +370,13 @@ public static class DroneInput
         if (!S.Haptics) return;
         // Each device is asked independently, and only if the input mode uses it.
         if (S.Input.Value != InputMode.Gamepad) QuestControllers.Rumble(strength, seconds);
-        if (S.Input.Value != InputMode.QuestControllers) Gamepad.Rumble((int)S.GamepadIndex, strength, seconds);
+        if (S.Input.Value != InputMode.QuestControllers) Gamepad.Rumble(S.GamepadIndex, strength, seconds);
     }
 
     public static void Tick(float dt)
     {
         // Gamepad motors keep running until told to stop, so the rumble timer is counted down here
         // each frame.
-        Gamepad.TickRumble((int)S.GamepadIndex, dt);
+        Gamepad.TickRumble(S.GamepadIndex, dt);
     }
 }

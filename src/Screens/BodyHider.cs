@@ -78,7 +78,7 @@ internal static class BodyHider
         _hooked = true;
         try
         {
-            _onCam = (Il2CppSystem.Action<UnityEngine.Rendering.ScriptableRenderContext, Camera>)new System.Action<UnityEngine.Rendering.ScriptableRenderContext, Camera>(OnBeginCamera);
+            _onCam = new System.Action<UnityEngine.Rendering.ScriptableRenderContext, Camera>(OnBeginCamera);
             UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering += _onCam;
         }
         catch (System.Exception e) { Log.Warn("Showing you to the drone camera is unavailable: " + e.Message); }

@@ -111,7 +111,7 @@ namespace MavicDrone.Screens
                     Tex = FeedTextures.Noise,
                     Rect = Full,
                     Uv = NoiseUv(drone.Camera.Feed, grainSize),
-                    Color = new Color(1, 1, 1, (float)S.GrainAmount * 0.35f),
+                    Color = new Color(1, 1, 1, S.GrainAmount * 0.35f),
                 });
             }
 

@@ -168,7 +168,7 @@ internal static class MavicHud
             // White above the warning level, yellow above the auto-return level (at least 5%), red
             // otherwise. It is always white when battery rules are off.
             Color bc = !Rules.BatteryOn || batt > S.LowBatteryWarning ? White
-                : batt > Mathf.Max(5f, (float)S.AutoReturnBattery) ? Yellow : Red;
+                : batt > Mathf.Max(5f, S.AutoReturnBattery) ? Yellow : Red;
             // Flight time left is proportional to charge. For example, 50% of a 20-minute battery
             // gives 600 s, shown as 10'00". Max(0) keeps a negative charge from giving a negative
             // time.

@@ -161,7 +161,7 @@ internal static class Thermal
 
     private static void Apply()
     {
-        float contrast = (float)S.ThermalContrast;
+        float contrast = S.ThermalContrast;
         _color.active = true;
         _color.saturation.value = -100f;
         // Contrast is 28 per unit of the setting, clamped to 0..100: 2 gives 56, and 4 gives 112,
@@ -221,7 +221,7 @@ internal static class Thermal
                 _seen.Add(r.Pointer);
             }
         }
-        float glow = (float)S.ThermalGlow;
+        float glow = S.ThermalGlow;
         // Set on every scan, so a glow change shows within 2 s. Blue is slightly lower, e.g. glow
         // 1 gives (1, 1, 0.97).
         Materials.SetColor(hot, new UnityEngine.Color(glow, glow, glow * 0.97f, 1f));

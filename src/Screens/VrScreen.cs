@@ -86,7 +86,7 @@ internal static class VrScreen
         {
             _announced = true;
             string where = first
-                ? $"Headset view: first person, {(float)S.Fov:0} degree picture (eye camera '{(EyeCamera() != null ? EyeCamera().name : "not found, using your head")}')."
+                ? $"Headset view: first person, {S.Fov.Value:0} degree picture (eye camera '{(EyeCamera() != null ? EyeCamera().name : "not found, using your head")}')."
                 : $"Headset screen on: {S.VrScreenAnchor.Value}, {S.VrWidth.Value:0.0} m wide, {S.VrDistance.Value:0.0} m in front of you.";
             Log.Msg(where);
         }
@@ -107,7 +107,7 @@ internal static class VrScreen
         // 16:10 the right shape, rather than stretching one into the other's proportion.
         // The fov comes from the widget's own settings now, composed into the picture and mirrored
         // onto the screen's camera, instead of a hard-coded number here.
-        float hfov = (float)S.Fov;
+        float hfov = S.Fov;
         if (under != null)
         {
             // A plane 2 m away that fills fov degrees is 2·2·tan(fov/2) tall. With fov 90 and size
@@ -201,13 +201,13 @@ internal static class VrScreen
         Vector3 across = Vector3.Cross(up, fwd); // sideways, along the screen's plane
         Vector3 side = across.normalized;
         pos = head.position
-            + fwd * (float)S.VrDistance
-            + up * (float)S.VrHeightOffset
-            + side * (float)S.VrSideOffset;
+            + fwd * S.VrDistance
+            + up * S.VrHeightOffset
+            + side * S.VrSideOffset;
         rot = Quaternion.LookRotation(pos - head.position, Vector3.up);
 
         // 0 follows instantly, higher is more lazy.
-        k = S.VrFollowSmoothing.Value <= 0f || _snapNext ? 1f : 1f - Mathf.Exp(-(31f - (float)S.VrFollowSmoothing) * 0.5f * dt);
+        k = S.VrFollowSmoothing.Value <= 0f || _snapNext ? 1f : 1f - Mathf.Exp(-(31f - S.VrFollowSmoothing) * 0.5f * dt);
         if (S.VrScreenAnchor.Value == VrAnchor.World) k = 1f;
         _snapNext = false;
         _root.transform.SetPositionAndRotation(Vector3.Lerp(_root.transform.position, pos, k), Quaternion.Slerp(_root.transform.rotation, rot, k));

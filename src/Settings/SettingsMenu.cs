@@ -172,7 +172,7 @@ internal static class SettingsMenu
                 // Needs both the preview rule and Mavic permission from the host.
                 if (!Rules.Previews || !Rules.CanFlyMavic) { MavicDrone.Drone.DroneManager.Notify("Blocked by host", "Not allowed in this lobby."); return; }
                 // When InFrontOfPlayer finds no spot, nothing explodes and no message is shown.
-                if (FX.Explosion.InFrontOfPlayer((float)S.PreviewDistance.Value, out UnityEngine.Vector3 where))
+                if (FX.Explosion.InFrontOfPlayer(S.PreviewDistance.Value, out UnityEngine.Vector3 where))
                     FX.Explosion.Explode(where, 1f, -1, true, (int)S.ExplosionType.Value);
             });
         page.CreateFunction("Clear smoke and fire", ActionColor, FX.Explosion.ClearEffects);
