@@ -16,8 +16,8 @@ internal static class Grenades
     /// <summary>
     /// Kind numbers 9 to 11 are the mod grenade slots. A slot's barcode index is its kind minus 9.
     /// </summary>
-    private const int FirstCustom = 9;
-    private const int LastCustom = 11;
+    private const int FirstCustom = (int)GrenadeKind.Custom1;
+    private const int LastCustom = (int)GrenadeKind.Custom3;
 
     private sealed class Def
     {

@@ -76,7 +76,7 @@ namespace MavicDrone.FX
             // A negative kind means the user's chosen type.
             if (kind < 0) kind = (int)S.ExplosionType.Value;
             // The host can switch the "big" explosions off for the whole lobby.
-            if (authority && !preview && !Rules.BigExplosions && IsBig(kind)) kind = 11;
+            if (authority && !preview && !Rules.BigExplosions && IsBig(kind)) kind = (int)ExplosionKind.TNT_Block;
             var P = ExplosionProfile.Get(kind);
             if (fires < 0)
             {
@@ -102,7 +102,7 @@ namespace MavicDrone.FX
             // Drop munitions without their own fireball are drawn with profile 23's visuals. vS is
             // D × clamp(Size × 1.6, 0.6, 1.6): Size 0.5 gives 0.8D, and Size 1.2 is capped at
             // 1.6D.
-            ExplosionProfile vis = drop && !P.Video ? ExplosionProfile.Get(23) : P;
+            ExplosionProfile vis = drop && !P.Video ? ExplosionProfile.Get((int)ExplosionKind.Fireball_Dust_Cloud) : P;
             float vS = drop && !P.Video ? D * Mathf.Clamp(P.Size * 1.6f, 0.6f, 1.6f) : Q;
             float amount = S.SmokeAmount.Value;
             float amb = FxParticles.AmbientAt(pos + Vector3.up * 0.5f);
@@ -234,13 +234,13 @@ namespace MavicDrone.FX
             else if (!InFrontOfPlayer(S.PreviewDistance, out target)) return;
             // This calls Explode directly, so unlike Preview it has no cooldown and no
             // big-explosion check. Fires are forced to zero.
-            Explode(target, 1f, 0, false, 16, true, smokeKind);
+            Explode(target, 1f, 0, false, (int)ExplosionKind.Smoke_Grenade, true, smokeKind);
             DroneManager.Notify("Smoke preview", SmokeProfile.Get(smokeKind).Name);
         }
 
         public static void PreviewSmokeLook()
         {
-            Preview(20);
+            Preview((int)ExplosionKind.VOG25_Grenade);
             DroneManager.Notify("Smoke look", SmokeLook.Def.Name + " - " + SmokeLook.Def.Info);
         }
 
@@ -931,7 +931,9 @@ namespace MavicDrone.FX
 
         public static bool IsDropMunition(int kind)
         {
-            return kind == 3 || kind == 4 || kind == 5 || kind == 20 || kind == 21 || kind == 22;
+            return kind == (int)ExplosionKind.VOG17_Grenade || kind == (int)ExplosionKind.F1_Grenade
+                || kind == (int)ExplosionKind.RGD5_Grenade || kind == (int)ExplosionKind.VOG25_Grenade
+                || kind == (int)ExplosionKind.VOG25_TBG || kind == (int)ExplosionKind.M433_HEDP;
         }
 
         // ============================================================ fireball + dust

@@ -297,9 +297,8 @@ namespace MavicDrone.FX
             if (m.HasProperty("_BaseMap")) m.SetTexture("_BaseMap", tex);
             if (m.HasProperty("_MainTex")) m.SetTexture("_MainTex", tex);
             Materials.SetColor(m, Color.white);
-            // 4 is CompareFunction.LessEqual, so the overlay shader depth-tests like world
-            // geometry.
-            m.SetInt("unity_GUIZTestMode", 4);
+            // LessEqual makes the overlay shader depth-test like world geometry.
+            m.SetInt("unity_GUIZTestMode", (int)UnityEngine.Rendering.CompareFunction.LessEqual);
             m.renderQueue = queue;
             m.hideFlags = HideFlags.DontUnloadUnusedAsset;
             return m;

@@ -87,9 +87,9 @@ namespace MavicDrone.FX
             int seed = 17 + (int)s * 101;
             for (int f = 0; f < 16; f++)
             {
-                // Texture rows start at the bottom, so 3 - f / 4 puts frame 0 in the top row. For
-                // f = 5: cx = 128, cy = 256.
-                int cx = (f % 4) * F, cy = (3 - f / 4) * F;
+                // Texture rows start at the bottom, so T - 1 - f / T puts frame 0 in the top row.
+                // For f = 5: cx = 128, cy = 256.
+                int cx = (f % T) * F, cy = (T - 1 - f / T) * F;
                 // Age runs from 0 at frame 0 to 1 at frame 15.
                 float age = f / 15f;
                 // Lobes are made only for Billowing, the only case in Pixel that reads them.

@@ -262,7 +262,7 @@ namespace MavicDrone.FX
             }
 
             var ep = ExplosionProfile.Get(blastKind);
-            var early = blastKind == 22;
+            var early = blastKind == (int)ExplosionKind.M433_HEDP;
 
             var hits = 0;
             string what = null;
@@ -351,10 +351,10 @@ namespace MavicDrone.FX
             if (t.Kind == Kind.Truck)
             {
                 // Vehicles pop and burn, which sells the kill.
-                _pending.Add(new Pending { At = Time.time + Random.Range(0.5f, 1.8f), Pos = t.Go.transform.TransformPoint(new Vector3(1.2f, 1f, 0.2f)), Kind = 12 });
+                _pending.Add(new Pending { At = Time.time + Random.Range(0.5f, 1.8f), Pos = t.Go.transform.TransformPoint(new Vector3(1.2f, 1f, 0.2f)), Kind = (int)ExplosionKind.Fuel_Tank });
                 if (Random.value < 0.5f)
                 {
-                    _pending.Add(new Pending { At = Time.time + Random.Range(2.5f, 5f), Pos = t.Go.transform.TransformPoint(new Vector3(0f, 1.5f, -1.2f)), Kind = 13 });
+                    _pending.Add(new Pending { At = Time.time + Random.Range(2.5f, 5f), Pos = t.Go.transform.TransformPoint(new Vector3(0f, 1.5f, -1.2f)), Kind = (int)ExplosionKind.Ammo_Cookoff });
                 }
             }
         }
@@ -384,7 +384,7 @@ namespace MavicDrone.FX
                 _pending.RemoveAt(i);
                 Log.Try("Target secondary explosion", () =>
                 {
-                    Explosion.Explode(p.Pos, 1f, p.Kind == 12 ? 1 : -1, true, p.Kind, false, -1);
+                    Explosion.Explode(p.Pos, 1f, p.Kind == (int)ExplosionKind.Fuel_Tank ? 1 : -1, true, p.Kind, false, -1);
                 });
             }
 

@@ -119,9 +119,9 @@ internal static class MavicNet
             W(w,t.position);W(w,t.rotation);W(w,d.Body.velocity);
             w.Write(d.Thrust);
             byte flags=0;
-            if(d.MotorsOn) flags|=1;
-            if(d.Downed) flags|=2;
-            if(d.Damaged) flags|=4;
+            if(d.MotorsOn) flags|=MavicPuppet.FlagMotors;
+            if(d.Downed) flags|=MavicPuppet.FlagDowned;
+            if(d.Damaged) flags|=MavicPuppet.FlagSmoke;
             w.Write(flags);
             w.Write(S.DroneScale.Value);
             int n=Math.Min(d.Loaded.Count,12);

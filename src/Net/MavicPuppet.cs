@@ -83,15 +83,15 @@ internal sealed class MavicPuppet
         Vector3 newPos=(predicted-t.position).sqrMagnitude>25f?predicted:Vector3.Lerp(t.position,predicted,snap);
         t.SetPositionAndRotation(newPos,Quaternion.Slerp(t.rotation,_targetRot,snap));
 
-        bool motors=(_flags&1)!=0;
+        bool motors=(_flags&FlagMotors)!=0;
         float spin=motors?(1800f+2400f*_thrust)*MavicDrone.Settings.S.RotorSpeed:0f;
         for(int i=0;i<_model.Rotors.Count;i++)
             _model.Rotors[i].Rotate(0,spin*dt*(i<_model.RotorDirs.Count?_model.RotorDirs[i]:1f),0,Space.Self);
         _model.SetLights(motors,Mathf.Repeat(Time.time,1f)<0.5f?1f:0.05f);
         if(_motor!=null) MotorSound.Apply(_motor,_lowpass,newPos,motors?_thrust:0f,false);
 
-        if((_flags&(4|2))!=0)
-            FX.Explosion.TrailSmoke(newPos,_vel,(_flags&2)!=0?12f:4f,dt,ref _smokeAcc,(_flags&2)!=0);
+        if((_flags&(FlagSmoke|FlagDowned))!=0)
+            FX.Explosion.TrailSmoke(newPos,_vel,(_flags&FlagDowned)!=0?12f:4f,dt,ref _smokeAcc,(_flags&FlagDowned)!=0);
     }
 
     public void Destroy()

@@ -150,7 +150,7 @@ internal static class Rules
 	public static float RespawnWait => Current == null ? 0f : Mathf.Max(0f, Current.RespawnCooldown - (Time.time - LastDespawnTime));
 
 	/// <summary>Whether the local player may fly the Mavic.</summary>
-	public static bool CanFlyMavic => Current == null || Current.Allows(MavicNet.LocalPlatformId, 1);
+	public static bool CanFlyMavic => Current == null || Current.Allows(MavicNet.LocalPlatformId, RuleSet.MavicBit);
 
 	/// <summary>The per-level count for the local player. int.MaxValue when
 	/// nobody set one, so everything that reads this stays unchanged.</summary>
@@ -172,7 +172,7 @@ internal static class Rules
         _pendingSpawns++;
         MavicNet.SendSpawned();
     }
-	public static bool CanFlyFpv => Current == null || Current.Allows(MavicNet.LocalPlatformId, 2);
+	public static bool CanFlyFpv => Current == null || Current.Allows(MavicNet.LocalPlatformId, RuleSet.FpvBit);
     public static void OnLevelLoaded()
     {
         // Per-level counters reset here. The despawn time goes back to -1000, so the first drone

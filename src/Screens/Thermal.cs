@@ -192,7 +192,7 @@ internal static class Thermal
         if (_hot != null) return _hot;
         _hot = Materials.Overlay(null, UnityEngine.Color.white, 2450);
         _hot.name = "VELMENIX Thermal body heat";
-        _hot.SetInt("unity_GUIZTestMode", 4);
+        _hot.SetInt("unity_GUIZTestMode", (int)CompareFunction.LessEqual);
         return _hot;
     }
 

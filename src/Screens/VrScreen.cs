@@ -263,7 +263,7 @@ internal static class VrScreen
         Log.Step("building VR screen");
 
         _root = new GameObject("MavicDroneScreen");
-        _root.layer = 5; // UI, so it is left alone by culling that ignores the rest
+        _root.layer = DroneCamera.ScreenLayer; // UI, so it is left alone by culling that ignores the rest
         Object.DontDestroyOnLoad(_root);
 
         // Queue order sets draw order: bezel 4000, feed layers 4001 upward, HUD text 4600.
@@ -275,7 +275,7 @@ internal static class VrScreen
     private static GameObject MakeQuad(string name, out Mesh mesh, out Material mat, int queue)
     {
         var go = new GameObject(name);
-        go.layer = 5;
+        go.layer = DroneCamera.ScreenLayer;
         go.transform.SetParent(_root.transform, false);
 
         mesh = new Mesh { name = name };
@@ -422,7 +422,7 @@ internal static class VrScreen
     {
         while (_texts.Count <= i)
         {
-            var go = new GameObject("HudText" + _texts.Count) { layer = 5 };
+            var go = new GameObject("HudText" + _texts.Count) { layer = DroneCamera.ScreenLayer };
             go.transform.SetParent(_root.transform, false);
             var tmp = go.AddComponent<TextMeshPro>();
             tmp.font = _font;

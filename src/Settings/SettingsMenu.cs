@@ -272,9 +272,8 @@ internal static class SettingsMenu
             {
                 ulong pid = id;
                 string who = name + (id == MavicNet.LocalPlatformId ? " (you)" : "");
-                // Drone type 1 is the Mavic and 2 the FPV drone, as the labels show.
-                _pilots.CreateBool(who + ": Mavic", HostColor, PilotList.Get(pid, 1), v => PilotList.Set(pid, 1, v));
-                _pilots.CreateBool(who + ": FPV drone", HostColor, PilotList.Get(pid, 2), v => PilotList.Set(pid, 2, v));
+                _pilots.CreateBool(who + ": Mavic", HostColor, PilotList.Get(pid, RuleSet.MavicBit), v => PilotList.Set(pid, RuleSet.MavicBit, v));
+                _pilots.CreateBool(who + ": FPV drone", HostColor, PilotList.Get(pid, RuleSet.FpvBit), v => PilotList.Set(pid, RuleSet.FpvBit, v));
                 // Range -1 to 50 in steps of 1, where -1 uses the default limit and 0 removes it.
                 _pilots.CreateInt(who + ": drones (-1 = default, 0 = no limit)", HostColor, PilotList.GetLimit(pid), 1, -1, 50, v => PilotList.SetLimit(pid, v));
                 // The used count is read when the page is built; resetting rebuilds the page so
