@@ -26,7 +26,7 @@ internal static class FxParticles
         Shade = 0.5f, Turbulence = 0.5f, RotRange = 30f
     };
 
-    private struct P
+    private struct Particle
     {
         public Vector3 Pos;
         public Vector3 Vel;
@@ -49,7 +49,7 @@ internal static class FxParticles
         public Mesh Mesh = null!;
         public int Cap, Drawn, Alloc;      // hard cap, quads written last frame, quads allocated
         public float LowSince;             // last time usage was not far below the allocation
-        public P[] Ps = null!;             // live particles, compacted on death
+        public Particle[] Ps = null!;             // live particles, compacted on death
         public int Count;
         public int[] Order = null!;
         public float[] Dist = null!;       // for the back-to-front sort
@@ -258,7 +258,7 @@ internal static class FxParticles
         // The soft-circle fallback is not a sheet, so it is drawn as one card.
         l.Tiles = tex != null && tex != FxAssets.SoftCircle() ? tiles : 1;
 
-        l.Ps       = new P[l.Cap];
+        l.Ps       = new Particle[l.Cap];
         l.Order    = new int[l.Cap];
         l.Dist     = new float[l.Cap];
         l.Go      = new GameObject("Mavic FX " + k);
@@ -384,7 +384,7 @@ internal static class FxParticles
         }
 
         float rr = look != null ? look.RotRange : l.RotRange;
-        l.Ps[i] = new P
+        l.Ps[i] = new Particle
         {
             Pos   = pos, Vel = vel,
             Size  = Mathf.Max(0.005f, size), Life = life, Age = 0f,
