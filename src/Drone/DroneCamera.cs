@@ -355,8 +355,7 @@ namespace MavicDrone.Drone
             }
 
             // Min and max are ordered here, so swapped zoom settings still give a valid range.
-            var zoomFloor = Mathf.Min(S.MinZoom, S.MaxZoom);
-            _targetZoom = Mathf.Clamp(_targetZoom, zoomFloor, Mathf.Max(S.MinZoom, S.MaxZoom));
+            _targetZoom = Mathf.Clamp(_targetZoom, Mathf.Min(S.MinZoom, S.MaxZoom), Mathf.Max(S.MinZoom, S.MaxZoom));
             _targetTilt = Mathf.Clamp(_targetTilt, S.TiltMin, S.TiltMax);
 
             // Exponential smoothing, so steps in the target glide rather than snap.

@@ -4,8 +4,6 @@ using MavicDrone.Screens;
 using MavicDrone.Settings;
 using BoneLib;
 using UnityEngine;
-using DroneInputModule = MavicDrone.Input.DroneInput;
-using DroneInput = MavicDrone.Input.DroneInputState;
 using Camera = UnityEngine.Camera;
 using Object = UnityEngine.Object;
 
@@ -189,7 +187,7 @@ namespace MavicDrone.Drone
         /// <summary>Called every frame while the level is loaded (where the player can move).</summary>
         public static void Update(float dt)
         {
-            DroneInput input = DroneInputModule.State;
+            Input.DroneInputState input = Input.DroneInput.State;
 
             // Input is polled once, in DroneInput. Nothing else reads the buttons directly, so two
             // handlers can never both fire on the same press.

@@ -144,7 +144,7 @@ namespace MavicDrone.Drone
 
                 var rotor = new GameObject("Rotor" + i).transform;
                 rotor.SetParent(Root, false);
-                rotor.localPosition = new Vector3(p.x, p.y, p.z);
+                rotor.localPosition = p;
                 Box("BladeA", rotor, Vector3.zero, new Vector3(0.21f, 0.002f, 0.018f), metal);
                 Box("BladeB", rotor, Vector3.zero, new Vector3(0.018f, 0.002f, 0.21f), metal);
                 // Each rotor starts 37° further round, so the blades don't look in step.

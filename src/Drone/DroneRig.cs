@@ -844,10 +844,10 @@ internal sealed class DroneRig
         {
             var chest = global::BoneLib.Player.Chest;
             if (chest != null) near = Mathf.Min(near, (dronePos - chest.position).magnitude);
-            var one = global::BoneLib.Player.LeftHand;
-            if (one != null) near = Mathf.Min(near, (dronePos - one.transform.position).magnitude);
-            var two = global::BoneLib.Player.RightHand;
-            if (two != null) near = Mathf.Min(near, (dronePos - two.transform.position).magnitude);
+            var leftHand = global::BoneLib.Player.LeftHand;
+            if (leftHand != null) near = Mathf.Min(near, (dronePos - leftHand.transform.position).magnitude);
+            var rightHand = global::BoneLib.Player.RightHand;
+            if (rightHand != null) near = Mathf.Min(near, (dronePos - rightHand.transform.position).magnitude);
         }
         catch { }
         return near;

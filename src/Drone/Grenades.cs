@@ -135,9 +135,9 @@ internal static class Grenades
     /// Example: kind 9 is "MOD 1" and kind 11 is "MOD 3".
     /// </summary>
     public static string Label(GrenadeKind k) =>
-        Defs.TryGetValue(k, out var d) ? d.Label : $"MOD {(int)k - Grenades.FirstCustom + 1}";
+        Defs.TryGetValue(k, out var d) ? d.Label : $"MOD {(int)k - FirstCustom + 1}";
     public static string FullName(GrenadeKind k) =>
-        Defs.TryGetValue(k, out var d) ? d.Name : $"Mod grenade {(int)k - Grenades.FirstCustom + 1}";
+        Defs.TryGetValue(k, out var d) ? d.Name : $"Mod grenade {(int)k - FirstCustom + 1}";
     public static Color ColorOf(GrenadeKind k) => Defs.TryGetValue(k, out var d) ? d.Pip : new Color(0.25f, 0.45f, 0.75f);
     /// <summary>
     /// Mod grenades report the F-1 blast.
@@ -149,7 +149,7 @@ internal static class Grenades
     // means the slot is unused.
     public static string BarcodeOf(GrenadeKind k)
     {
-        int i = (int)k - Grenades.FirstCustom;
+        int i = (int)k - FirstCustom;
         var codes = DroneSettings.CustomBarcodes;
         // Built-in kinds give a negative index and return null. A slot past the settings array
         // also returns null.
@@ -163,9 +163,9 @@ internal static class Grenades
     public static List<GrenadeKind> Available()
     {
         var list = new List<GrenadeKind>();
-        for (var k = GrenadeKind.F1; (int)k < Grenades.FirstCustom; k++) list.Add(k);
+        for (var k = GrenadeKind.F1; (int)k < FirstCustom; k++) list.Add(k);
         if (Rules.ModGrenades)
-            for (var k = GrenadeKind.Custom1; (int)k <= Grenades.LastCustom; k++)
+            for (var k = GrenadeKind.Custom1; (int)k <= LastCustom; k++)
                 if (!string.IsNullOrEmpty(BarcodeOf(k))) list.Add(k);
         return list;
     }
@@ -547,15 +547,15 @@ internal static class Grenades
         var nose = l.Go.transform.forward;
         var flow = v / speed;
         var w = l.Rb.angularVelocity;
-        float yawish = Vector3.Dot(w, nose);                    // spin about the nose axis
-        var crossRate = w - nose * yawish;                      // the part that is actually turning it
+        float noseSpin = Vector3.Dot(w, nose);                  // spin about the nose axis
+        var crossRate = w - nose * noseSpin;                    // the part that is actually turning it
         // The cross product grows with the sine of the angle between nose and flow. At 10 m/s its
         // factor is 32. ForceMode.Acceleration makes the result independent of mass and inertia.
         var torque = Vector3.Cross(nose, flow) * (0.32f * speed * speed)   // weathercock toward the flow
                      - crossRate * (0.5f + 0.06f * speed);                 // damping, grows with speed
         // Drives the spin about the nose toward RollRate × speed. Example: 0.4 × 10 m/s gives 4
         // rad/s.
-        torque += nose * (l.RollRate * speed - yawish) * 1.5f;  // the slow roll the fins impose
+        torque += nose * (l.RollRate * speed - noseSpin) * 1.5f; // the slow roll the fins impose
         l.Rb.AddTorque(torque, ForceMode.Acceleration);
     }
 

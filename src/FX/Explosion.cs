@@ -526,7 +526,7 @@ namespace MavicDrone.FX
 
             // Sound travels at ~343 m/s.
             float dist = Vector3.Distance(ListenerPos(), pos);
-            float distance = dist / 343f;
+            float delay = dist / 343f;
             // Full volume within 12√S metres, then falling off as 1/distance. Example: S 1 at 24 m
             // gives 0.5.
             float falloff = Mathf.Clamp01(12f * Mathf.Sqrt(S) / Mathf.Max(1f, dist));
@@ -544,13 +544,13 @@ namespace MavicDrone.FX
             float vn = Mathf.Min(1f, vol);
             // the high-frequency crack of a close explosion, which the boom does not have
             if (hasCrack && inside > 0.01f)
-                FxAssets.PlayFar(crack, pos, vn * falloff * inside * 1.4f, distance, lp, pitch * R(0.97f, 1.03f));
+                FxAssets.PlayFar(crack, pos, vn * falloff * inside * 1.4f, delay, lp, pitch * R(0.97f, 1.03f));
             // The main boom is lowered to 0.75 when a crack plays with it.
-            FxAssets.PlayFar("SND_Explosion", pos, vn * falloff * (hasCrack ? 0.75f : 1f), distance, lp * 0.8f, pitch * R(0.95f, 1.03f));
-            if (vol > 1f) FxAssets.PlayFar("SND_Explosion", pos, Mathf.Min(1f, vol - 1f) * falloff, distance + 0.02f, lp * 0.8f, pitch * 0.92f);
+            FxAssets.PlayFar("SND_Explosion", pos, vn * falloff * (hasCrack ? 0.75f : 1f), delay, lp * 0.8f, pitch * R(0.95f, 1.03f));
+            if (vol > 1f) FxAssets.PlayFar("SND_Explosion", pos, Mathf.Min(1f, vol - 1f) * falloff, delay + 0.02f, lp * 0.8f, pitch * 0.92f);
             // the long tail of the rolling reverb
             if (dist > 40f || P.Loud > 1.3f)
-                FxAssets.PlayFar("SND_Explosion", pos, vn * falloff * 0.4f, distance + R(0.25f, 0.8f), Mathf.Max(350f, lp * 0.45f), pitch * R(0.85f, 0.93f));
+                FxAssets.PlayFar("SND_Explosion", pos, vn * falloff * 0.4f, delay + R(0.25f, 0.8f), Mathf.Max(350f, lp * 0.45f), pitch * R(0.85f, 0.93f));
         }
 
         // ============================================================ shrapnel

@@ -55,22 +55,22 @@ namespace MavicDrone.FX
                 RigManager? mine = null;
                 try { mine = Player.RigManager; } catch { }
                 // Rigs are compared by native pointer, not by wrapper reference.
-                bool mineIsMine = holder != null && mine != null
+                bool heldByMe = holder != null && mine != null
                     && holder.Pointer == mine.Pointer;
                 // In a shared session a gun held by anyone other than us is ignored.
-                if (inServer && holder != null && !mineIsMine) return;
+                if (inServer && holder != null && !heldByMe) return;
 
                 var o = fire.position;
                 var dir = fire.forward;
-                var s = DroneManager.Current;
-                bool ourDrone = s?.Go != null && !s.Downed;
+                var rig = DroneManager.Current;
+                bool ourDrone = rig?.Go != null && !rig.Downed;
                 // An unheld gun (holder null) can still hit our own drone, but never other
                 // players' drones.
-                bool remote = inServer && mineIsMine; // my own shots can hit other players' drones
+                bool remote = inServer && heldByMe; // my own shots can hit other players' drones
                 if (!ourDrone && !remote) return;
                 // Range: as far as the farthest drone lying along the ray.
                 float range = 0f;
-                if (ourDrone) range = Mathf.Max(range, Near(s!.Go!.transform.position, o, dir));
+                if (ourDrone) range = Mathf.Max(range, Near(rig!.Go!.transform.position, o, dir));
                 if (remote) foreach (var p in MavicNet.Puppets) if (p.Alive) range = Mathf.Max(range, Near(p.Root.transform.position, o, dir));
                 // Zero means no drone lies in the ray lane, so the raycast is skipped.
                 if (range <= 0f) return;
@@ -89,15 +89,15 @@ namespace MavicDrone.FX
                     var col = h.collider;
                     if (col == null) continue;
                     if (gunRoot != null && col.transform.IsChildOf(gunRoot)) continue; // the gun itself
-                    if (mine != null && mineIsMine && col.transform.IsChildOf(mine.transform)) continue; // your own rig
+                    if (mine != null && heldByMe && col.transform.IsChildOf(mine.transform)) continue; // your own rig
                     if (h.distance < bestDist) { bestDist = h.distance; best = h; any = true; }
                 }
                 if (!any || best.collider == null) return;
-                if (ourDrone && best.collider.transform.IsChildOf(s!.Go!.transform))
+                if (ourDrone && best.collider.transform.IsChildOf(rig!.Go!.transform))
                 {
-                    bool payload = s.Model.PayloadMount != null && s.Loaded.Count > 0
-                        && (best.point - s.Model.PayloadMount.position).magnitude < 0.14f * Mathf.Max(0.3f, s.Go.transform.lossyScale.x);
-                    s.OnShot(best.point, dir, payload, mineIsMine ? "YOU" : null);
+                    bool payload = rig.Model.PayloadMount != null && rig.Loaded.Count > 0
+                        && (best.point - rig.Model.PayloadMount.position).magnitude < 0.14f * Mathf.Max(0.3f, rig.Go.transform.lossyScale.x);
+                    rig.OnShot(best.point, dir, payload, heldByMe ? "YOU" : null);
                     return;
                 }
                 if (remote)

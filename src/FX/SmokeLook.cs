@@ -137,8 +137,8 @@ namespace MavicDrone.FX
                 {
                     // Long streak stretched sideways, ragged by noise.
                     float n = Fbm(u * 3.2f + 11f, v * 0.8f + t, 5, seed);
-                    float fbmA = Mathf.Exp(-(u * u * 3.2f + v * v * 1.4f));
-                    float k = fbmA * (0.30f + n);
+                    float streak = Mathf.Exp(-(u * u * 3.2f + v * v * 1.4f));
+                    float k = streak * (0.30f + n);
                     a = Mathf.Pow(Mathf.Clamp01((k - 0.30f) * 2.2f), 1.3f) * burn;
                     break;
                 }

@@ -194,10 +194,10 @@ namespace MavicDrone.FX
                 case Kind.Dummy:
                     {
                         var sand = Mat("dummy", new Color(0.55f, 0.48f, 0.35f));
-                        var grid = Mat("gear", new Color(0.27f, 0.3f, 0.22f));
-                        Part(t, PrimitiveType.Capsule, new Vector3(0f, 0.9f, 0f), new Vector3(0.42f, 0.9f, 0.3f), grid, Vector3.zero);
+                        var gear = Mat("gear", new Color(0.27f, 0.3f, 0.22f));
+                        Part(t, PrimitiveType.Capsule, new Vector3(0f, 0.9f, 0f), new Vector3(0.42f, 0.9f, 0.3f), gear, Vector3.zero);
                         Part(t, PrimitiveType.Sphere, new Vector3(0f, 1.72f, 0f), new Vector3(0.24f, 0.26f, 0.26f), sand, Vector3.zero);
-                        Part(t, PrimitiveType.Sphere, new Vector3(0f, 1.8f, 0f), new Vector3(0.27f, 0.16f, 0.29f), grid, Vector3.zero);
+                        Part(t, PrimitiveType.Sphere, new Vector3(0f, 1.8f, 0f), new Vector3(0.27f, 0.16f, 0.29f), gear, Vector3.zero);
 
                         col.center = new Vector3(0f, 0.92f, 0f);
                         col.size = new Vector3(0.5f, 1.84f, 0.35f);

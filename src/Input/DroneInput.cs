@@ -176,17 +176,15 @@ public static class DroneInput
 
     public static void Update(float dt)
     {
-        float deadzone = S.Deadzone;
-
         RawInput quest = default;
         RawInput pad = default;
         bool questConnected = false;
-        bool pad_ = false;
+        bool padConnected = false;
 
         InputMode mode = S.Input.Value;
         // Only the devices the mode uses are polled.
         if (mode != InputMode.Gamepad) questConnected = QuestControllers.TryRead(out quest);
-        if (mode != InputMode.QuestControllers) pad_ = Gamepad.TryRead(S.GamepadIndex, out pad);
+        if (mode != InputMode.QuestControllers) padConnected = Gamepad.TryRead(S.GamepadIndex, out pad);
 
         RawInput raw;
         switch (mode)
@@ -197,7 +195,7 @@ public static class DroneInput
                 break;
             case InputMode.Gamepad:
                 raw = pad;
-                ActiveDevice = pad_ ? "Gamepad" : "none";
+                ActiveDevice = padConnected ? "Gamepad" : "none";
                 break;
             case InputMode.Both:
                 raw = RawInput.Merge(quest, pad);
@@ -208,7 +206,7 @@ public static class DroneInput
                 _sinceSwitch += dt;
                 // The 0.35 stick threshold is higher than a typical deadzone, so a stick resting
                 // slightly off zero doesn't count as use.
-                bool gamepadActive = pad_ && (pad.MoveStick.magnitude > 0.35f || pad.LiftStick.magnitude > 0.35f
+                bool gamepadActive = padConnected && (pad.MoveStick.magnitude > 0.35f || pad.LiftStick.magnitude > 0.35f
                     || pad.CamUp || pad.CamDown || pad.ZoomIn || pad.ZoomOut || pad.Cycle || pad.CycleBack || pad.Load || pad.Drop || pad.SnapDown || pad.PilotToggle || pad.Recenter || pad.DropMode
                     || pad.Lase || pad.Preview || pad.Thermal);
                 bool questActive = questConnected && (quest.MoveStick.magnitude > 0.35f || quest.LiftStick.magnitude > 0.35f
@@ -231,7 +229,7 @@ public static class DroneInput
                 }
 
                 // Never drive from a gamepad that is not there.
-                if (!pad_) _lastWasGamepad = false;
+                if (!padConnected) _lastWasGamepad = false;
                 // With no gamepad this reads the VR controllers, which are all-default when they
                 // aren't connected.
                 raw = _lastWasGamepad ? pad : quest;

@@ -177,10 +177,10 @@ internal static class MavicNet
                     if(!S.FusionSync) return;
                     var pos=RV(r);var rot=RQ(r);var vel=RV(r);
                     float thrust=r.ReadSingle();byte flags=r.ReadByte();float scale=r.ReadSingle();
-                    int n=r.ReadByte();var pl=new List<GrenadeKind>();
-                    for(int i=0;i<n;i++) pl.Add((GrenadeKind)r.ReadByte());
+                    int n=r.ReadByte();var payload=new List<GrenadeKind>();
+                    for(int i=0;i<n;i++) payload.Add((GrenadeKind)r.ReadByte());
                     if(!_puppets.TryGetValue(sender,out var p)||!p.Alive) {p=new MavicPuppet(sender);_puppets[sender]=p;}
-                    p.Receive(pos,rot,vel,thrust,flags,scale,pl);
+                    p.Receive(pos,rot,vel,thrust,flags,scale,payload);
                     break;
                 }
                 case KDespawn:
@@ -188,22 +188,22 @@ internal static class MavicNet
                     break;
                 case KDrop:
                 {
-                    var kind2=(GrenadeKind)r.ReadByte();var pos=RV(r);var rot=RQ(r);var vel=RV(r);
-                    Grenades.SpawnReplica(kind2,pos,rot,vel);
+                    var grenade=(GrenadeKind)r.ReadByte();var pos=RV(r);var rot=RQ(r);var vel=RV(r);
+                    Grenades.SpawnReplica(grenade,pos,rot,vel);
                     break;
                 }
                 case KExplode:
                 {
-                    var pos=RV(r);int kindE=r.ReadByte();int fires=r.ReadByte();int smoke=r.ReadByte();
+                    var pos=RV(r);int blast=r.ReadByte();int fires=r.ReadByte();int smoke=r.ReadByte();
                     Grenades.RemoveReplicaNear(pos);
-                    FX.Explosion.Explode(pos,1f,fires,false,kindE,false,smoke);
+                    FX.Explosion.Explode(pos,1f,fires,false,blast,false,smoke);
                     break;
                 }
                 case KHit:
                 {
-                    byte owner=r.ReadByte();var point=RV(r);var dir=RV(r);bool pay=r.ReadBoolean();
+                    byte owner=r.ReadByte();var point=RV(r);var dir=RV(r);bool payload=r.ReadBoolean();
                     if(owner!=LocalSmallId) return;
-                    DroneManager.Current?.OnShot(point,dir,pay,NameOf(sender));
+                    DroneManager.Current?.OnShot(point,dir,payload,NameOf(sender));
                     break;
                 }
                 case KRules:

@@ -172,9 +172,8 @@ namespace MavicDrone.Screens
                 _style = new GUIStyle { richText = false, wordWrap = false, fontStyle = FontStyle.Bold };
             }
 
-            foreach (var t in FeedComposer.Texts)
+            foreach (var overlayText in FeedComposer.Texts)
             {
-                var overlayText = t;
                 // Size is a fraction of the frame height, with a 9 px floor. For example, 0.02 on
                 // a 324 px PiP gives 6, which is raised to 9.
                 _style.fontSize = Mathf.Max(9, Mathf.RoundToInt(overlayText.Size * frame.height));

@@ -64,9 +64,9 @@ namespace MavicDrone.Screens
                 brightness *= Random.Range(0.55f, 0.9f);
             }
 
-            Color tintV3 = tint * brightness;
+            Color feedColor = tint * brightness;
             // The desktop feed is opaque. Headset screens use the configured VR opacity.
-            tintV3.a = forDesktop ? 1f : S.VrOpacity.Value;
+            feedColor.a = forDesktop ? 1f : S.VrOpacity.Value;
 
             Rect uv = Full;
             if (S.Jitter.Value)
@@ -84,7 +84,7 @@ namespace MavicDrone.Screens
                 Tex = drone.Camera.Feed,
                 Rect = Full,
                 Uv = uv,
-                Color = tintV3,
+                Color = feedColor,
             });
 
             // 2. Scanlines.

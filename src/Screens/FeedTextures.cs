@@ -93,8 +93,8 @@ namespace MavicDrone.Screens
             if (y < -0.85f || y > 0.9f) return 0f;
             float hw = (0.9f - y) / 1.75f * 0.8f;
             if (Mathf.Abs(x) > hw) return 0f;
-            float apexY = -0.85f + (0.8f - Mathf.Abs(x)) * 0.45f;
-            return y >= apexY ? 1f : 0f;
+            float baseY = -0.85f + (0.8f - Mathf.Abs(x)) * 0.45f;
+            return y >= baseY ? 1f : 0f;
         }
 
         /// <summary>1x64 vertical alpha ramp; darkTop picks which end is opaque.</summary>
@@ -118,14 +118,13 @@ namespace MavicDrone.Screens
 
         private static Texture2D NewTex(int w, int h, string name, TextureWrapMode wrap)
         {
-            var tex = new Texture2D(w, h, TextureFormat.RGBA32, false)
+            return new Texture2D(w, h, TextureFormat.RGBA32, false)
             {
                 name = name,
                 wrapMode = wrap,
                 filterMode = FilterMode.Point,
                 hideFlags = HideFlags.DontUnloadUnusedAsset,
             };
-            return tex;
         }
 
         private static Texture2D MakeNoise()
@@ -137,8 +136,8 @@ namespace MavicDrone.Screens
             System.Random rng = new System.Random(1234);
             for (int i = 0; i < px.Length; i++)
             {
-                byte v = (byte)rng.Next(0, NoiseSize);
-                px[i] = new Color32(v, v, v, (byte)rng.Next(64, NoiseSize));
+                byte v = (byte)rng.Next(0, 256);
+                px[i] = new Color32(v, v, v, (byte)rng.Next(64, 256));
             }
             tex.SetPixels32(px);
             tex.Apply();

@@ -461,10 +461,10 @@ internal static class MavicHud
 
         if (S.HudPayload)
         {
-            string? rl = d.ReloadStatus(out bool rli);
-            if (rl != null)
+            string? reloadText = d.ReloadStatus(out bool reloadWarn);
+            if (reloadText != null)
             {
-                Text(rl, A - 0.030f, 0.97f - 0.135f * K, TextAnchor.MiddleRight, 0.020f * K, rli ? Yellow : Dim);
+                Text(reloadText, A - 0.030f, 0.97f - 0.135f * K, TextAnchor.MiddleRight, 0.020f * K, reloadWarn ? Yellow : Dim);
             }
         }
     }
@@ -598,8 +598,7 @@ internal static class MavicHud
                 cx -= gs;
                 // The ×1.8 brightens the type colour but also scales alpha, so alpha is set
                 // explicitly next.
-                Color col = i < d.Loaded.Count ? Grenades.ColorOf(d.Loaded[i]) * 1.8f : Faint;
-                Color fill = col;
+                Color fill = i < d.Loaded.Count ? Grenades.ColorOf(d.Loaded[i]) * 1.8f : Faint;
                 fill.a = i < d.Loaded.Count ? 0.95f : Faint.a;
                 Box(cx, cy - gs / 2f, gs, gs, fill);
                 cx -= ggap;

@@ -146,10 +146,9 @@ internal static class Thermal
                    ?? cam.gameObject.AddComponent<UniversalAdditionalCameraData>();
         if (data == null) return;
         // Post processing only while on; the volume mask is the eye camera's plus our own layer.
-        bool post = on;
         if (_go != null) _go.SetActive(on);
-        if (data.renderPostProcessing != post) data.renderPostProcessing = post;
-        if (post)
+        if (data.renderPostProcessing != on) data.renderPostProcessing = on;
+        if (on)
         {
             // Example: eye mask 1 and layer 30 give 1 | 1<<30 = 0x40000001.
             int want = EyeVolumeMask() | (1 << _layer);
