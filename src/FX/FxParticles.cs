@@ -49,7 +49,7 @@ internal static class FxParticles
         public Mesh Mesh = null!;
         public int Cap, Drawn, Alloc;      // hard cap, quads written last frame, quads allocated
         public float LowSince;             // last time usage was not far below the allocation
-        public Particle[] Ps = null!;             // live particles, compacted on death
+        public Particle[] Ps = null!;      // live particles, compacted on death
         public int Count;
         public int[] Order = null!;
         public float[] Dist = null!;       // for the back-to-front sort
